@@ -21,7 +21,11 @@ namespace velroria
 		/// <remarks>
 		/// All market data will be updated and a typical book is only 5 entries long.
 		/// </remarks>
-		Raw = 2
+		Raw = 2,
+		/// <summary>
+		/// No market data wanted, the client is unregistered from the connection.
+		/// </summary>
+		NoFilter = 3
 	}
 
 	/// <summary>

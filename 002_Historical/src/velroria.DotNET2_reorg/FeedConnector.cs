@@ -209,17 +209,17 @@ namespace velroria.Net
 		///</summary>
 		public override void Connect()
 		{
-			if (Net.Status.Success != _status)
+			if (Net.Status.Disconnected != _status)
 			{
                 Disconnect();
 			}
 
 			_reconnectPending = false;
 			
-			if (Net.Status.Success == _status)
+			if (Net.Status.Disconnected == _status)
 			{
                 ConnectionMode connectionMode = Connection.Mode;
-				if (connectionMode == ConnectionMode.NotInitialized)
+				if (connectionMode == ConnectionMode.Default)
 				{
 					connectionMode = ConnectionMode.TCPClient;
 				}
@@ -294,7 +294,7 @@ namespace velroria.Net
 		///</summary>
 		public override void Disconnect()
 		{
-			if (Net.Status.Success != _status)
+			if (Net.Status.Disconnected != _status)
 			{
 				if (_connector != null)
 					_connector.Disconnect();
@@ -986,8 +986,8 @@ namespace velroria.Net
 		protected string _server = "";
         protected ushort _port = 0;
         protected string _multicast = "";
-        protected ConnectionMode _connectionMode = ConnectionMode.NotInitialized;
-        protected ConnectionMode _activeMode = ConnectionMode.NotInitialized;
+        protected ConnectionMode _connectionMode = ConnectionMode.Default;
+        protected ConnectionMode _activeMode = ConnectionMode.Default;
         protected bool _reconnectPending = false;
         protected Net.Connector _connector = null;
 

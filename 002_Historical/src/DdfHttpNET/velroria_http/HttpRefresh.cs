@@ -66,7 +66,7 @@ namespace velroria.Net
             }
             catch (Exception e2)
             {
-                if (velroria.Net.Connection.TraceErrors)
+                if (velroria.Connection.TraceErrors)
                     System.Diagnostics.Trace.TraceError("Error in HttpRefresh Timer Elapsed event: {0}", e2.Message);
                 
             }
@@ -142,7 +142,7 @@ namespace velroria.Net
                 }
                 catch (Exception e)
                 {
-                    if (velroria.Net.Connection.TraceErrors)
+                    if (velroria.Connection.TraceErrors)
                         System.Diagnostics.Trace.TraceError("Error disconnecting HttpRefresh: {0}", e.Message);
                 }
 
@@ -172,7 +172,7 @@ namespace velroria.Net
                 }
                 catch (Exception e)
                 {
-                    if (velroria.Net.Connection.TraceErrors)
+                    if (velroria.Connection.TraceErrors)
                         System.Diagnostics.Trace.TraceError("Error canceling HttpStream: {0}", e.Message);
                 }
             }
@@ -229,7 +229,7 @@ namespace velroria.Net
             }
             catch (Exception e)
             {
-                if (velroria.Net.Connection.TraceErrors)
+                if (velroria.Connection.TraceErrors)
                     System.Diagnostics.Trace.TraceError("Error getting response from web query to server {0}: {1}", _server, e.Message);
             }
         }
@@ -274,7 +274,7 @@ namespace velroria.Net
             }
             catch (Exception e)
             {
-                if (velroria.Net.Connection.TraceErrors)
+                if (velroria.Connection.TraceErrors)
                     System.Diagnostics.Trace.TraceError("Error getting response from web query to server {0}: {1}", _server, e.Message);
             }
         }

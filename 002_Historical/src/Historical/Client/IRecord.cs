@@ -8,7 +8,7 @@ namespace velroria.Historical.Client
 	/// <remarks>
 	/// Refer to the High Speed interface documentation for details.
 	/// </remarks>
-	public interface IRecord
+	public interface IRecord : IFieldCollection
 	{
 		/// <summary>
 		/// The date and time this record was timestamped

@@ -24,8 +24,8 @@ namespace velroria.Historical
         /// </summary>
         public class StatusChangeEventArgs : EventArgs
         {
-            protected RequestStatus _previousState = RequestStatus.NONE;
-            protected RequestStatus _currentState = RequestStatus.NONE;
+            protected RequestStatus _previousState = RequestStatus.Idle;
+            protected RequestStatus _currentState = RequestStatus.Idle;
             protected bool _cancel = false;
 
             public StatusChangeEventArgs(RequestStatus previous, RequestStatus current)

@@ -259,7 +259,7 @@ namespace velroria.Historical.Client
 	/// </summary>
 	/// <include file='Docs/Minute.xml' path='Minute/Class[@name="IntradayRecord"]/Constructors/ConstructorCSV/*'/>
 	/// <include file='Docs/Minute.xml' path='Minute/Class[@name="IntradayRecord"]/Constructors/ConstructorXML/*'/>
-	public class IntradayRecord:IIntradayRecord
+	public class IntradayRecord:IIntradayRecord, IMinute
 	{
 		private byte _day;
 		private float _open;

@@ -1,0 +1,74 @@
+using System;
+using System.Globalization;
+using System.Xml;
+
+namespace velroria.Parser
+{
+	/// <summary>
+	/// OHLC bar message in XML form (%&lt;OHLC ... /&gt;).
+	/// </summary>
+	/// <remarks>
+	/// Attributes: symbol, basecode, day, interval (seconds), open, high, low, close (scaled by the basecode),
+	/// volume, openinterest and time (yyyyMMddHHmmss, end of the bar).
+	/// </remarks>
+	public class MessageOHLC : Message
+	{
+		public UInt32 Interval { get { return _interval; } }
+		public float Open { get { return _open; } }
+		public float High { get { return _high; } }
+		public float Low { get { return _low; } }
+		public float Close { get { return _close; } }
+		public UInt32 Volume { get { return _volume; } }
+		public UInt32 OpenInterest { get { return _openInterest; } }
+
+		public override bool Deserialize(Stream stream)
+		{
+			_stream = stream;
+			bool result = '%' == stream.Buffer[0] && '<' == stream.Buffer[1];
+			if (result)
+			{
+				try
+				{
+					XmlDocument doc = new XmlDocument();
+					doc.XmlResolver = null;
+					doc.LoadXml(System.Text.Encoding.ASCII.GetString(stream.Buffer, 1, stream.Size - 1));
+					XmlElement root = doc.DocumentElement;
+
+					_record = '%';
+					_subrecord = 'o';
+					_symbol = root.GetAttribute("symbol");
+					string value = root.GetAttribute("basecode");
+					_basecode = CheckBasecode((value.Length > 0) ? value[0] : '\0');
+					_day = UInt16.Parse("0" + root.GetAttribute("day"));
+					_interval = UInt32.Parse("0" + root.GetAttribute("interval"));
+					_open = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("open")), _basecode);
+					_high = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("high")), _basecode);
+					_low = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("low")), _basecode);
+					_close = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("close")), _basecode);
+					_volume = UInt32.Parse("0" + root.GetAttribute("volume"));
+					_openInterest = UInt32.Parse("0" + root.GetAttribute("openinterest"));
+					value = root.GetAttribute("time");
+					if (value.Length > 0)
+					{
+						timestamp = DateTime.ParseExact(value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+					}
+				}
+				catch (Exception e)
+				{
+					if (Connection.TraceErrors)
+						System.Diagnostics.Trace.TraceError("Error parsing XML contents of MessageOHLC: {0}", e.Message);
+					result = false;
+				}
+			}
+			return result;
+		}
+
+		protected UInt32 _interval;
+		protected float _open;
+		protected float _high;
+		protected float _low;
+		protected float _close;
+		protected UInt32 _volume;
+		protected UInt32 _openInterest;
+	}
+}
