@@ -1025,6 +1025,7 @@ namespace velroria
                         ReleaseFeedProcessor();
 
                         UnregisterAllClients();
+                        _symbols = null;
                     }
                     catch (Exception ex)
                     {

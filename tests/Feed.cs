@@ -1,0 +1,66 @@
+using Stubs;
+using velroria;
+
+/// <summary>Starts the feed stand-in on a data file the test writes, and resets the static Connection afterwards.</summary>
+public sealed class Feed : IDisposable
+{
+    public const string Data = """
+        2026-12-09 16:00:00,ESH7,prev,5810.25,1500,CME
+        2026-12-09 16:00:00,ESM7,prev,5862.50,200,CME
+        2026-12-09 16:00:00,ESU7,prev,5915.00,30,CME
+        2026-12-09 16:00:00,IBM,prev,231.40,39000,NYSE
+        2026-12-10 09:30:00,ESH7,bid,5812.00,12
+        2026-12-10 09:30:00,ESH7,ask,5812.25,9
+        2026-12-10 09:30:00,ESH7,bid1,5811.75,20
+        2026-12-10 09:30:00,ESH7,ask1,5812.50,17
+        2026-12-10 09:30:01,ESH7,trade,5812.25,3
+        2026-12-10 09:30:02,ESM7,trade,5864.25,2
+        2026-12-10 09:30:03,ESU7,trade,5917.00,1
+        2026-12-10 09:30:05,IBM,bid,231.52,300
+        2026-12-10 09:30:05,IBM,ask,231.55,500
+        2026-12-10 09:30:06,IBM,trade,231.53,200
+        2026-12-10 09:30:20,ESH7,trade,5813.50,5
+        2026-12-10 09:30:40,ESH7,trade,5811.75,4
+        2026-12-10 09:31:05,ESH7,trade,5812.25,6
+        2026-12-10 09:31:15,IBM,trade,231.60,100
+        2026-12-10 09:31:30,ESH7,bid,5812.00,15
+        """;
+
+    public readonly FeedServer Server;
+    public readonly int Port;
+    readonly string _file = Path.GetTempFileName();
+
+    public Feed(string data = Data, int delay = 20)
+    {
+        File.WriteAllText(_file, data);
+        Server = new FeedServer(_file, "user", "pass", delay);
+        Port = Server.ListenTcp(0);
+        Connection.Username = "user";
+        Connection.Password = "pass";
+        Connection.Server = "127.0.0.1";
+        Connection.Port = (ushort)Port;
+        Connection.Mode = ConnectionMode.TCPClient;
+    }
+
+    public static bool WaitFor(Func<bool> condition, int seconds = 15)
+    {
+        for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(50))
+            if (condition()) return true;
+        return condition();
+    }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+        Thread.Sleep(100);
+        Connection.ClearCache();
+        Connection.Close();
+        Connection.Mode = ConnectionMode.Default;
+        Connection.Server = "";
+        Connection.Port = 0;
+        Connection.Properties["StreamingVersion"] = "2";
+        Connection.Properties["RecoverySymbols"] = "";
+        Connection.AutoClose = true;
+        File.Delete(_file);
+    }
+}
