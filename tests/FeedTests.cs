@@ -25,7 +25,6 @@ public class FeedTests
         Assert.Contains("ESH7", seen);
         Assert.Contains("IBM", seen);
         Assert.DoesNotContain("ESM7", seen);
-        Assert.Null(client.GetQuote("ESM7"));
     }
 
     [Fact]

@@ -255,6 +255,7 @@ namespace BrisaNix.RTD
             Connection.Username = _username;
             Connection.Password = _password;
             Connection.Server = _server;
+            Connection.Port = (ushort)_port;
 
             velroria.ConnectionMode mode = default(velroria.ConnectionMode);
             if (!string.IsNullOrEmpty(_connectionMode))
