@@ -20,6 +20,9 @@ client.NewQuote += (s, e) =>
 {
     Session combined = e.Quote.Sessions["combined"];
     Console.WriteLine("{0,-6} last {1,9} bid {2,9} ask {3,9} volume {4}", e.Quote.Symbol, combined.Last, e.Quote.Bid, e.Quote.Ask, combined.Volume);
+    CumulativeVolume volume = client.GetCumulativeVolume(e.Quote.Symbol);
+    if (volume != null)
+        Console.WriteLine("{0,-6} volume at price {1}", e.Quote.Symbol, string.Join(" ", volume.Values.Select(p => p.Value + "@" + p.Key)));
 };
 client.NewBookQuote += (s, e) =>
     Console.WriteLine("{0,-6} book bids {1} asks {2}", e.BookQuote.Symbol,
