@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using Stubs;
 using velroria;
 
@@ -40,6 +43,29 @@ public sealed class Feed : IDisposable
         Connection.Server = "127.0.0.1";
         Connection.Port = (ushort)Port;
         Connection.Mode = ConnectionMode.TCPClient;
+    }
+
+    /// <summary>
+    /// The port behind http_proxy. .NET reads http_proxy once per process, at the first HTTP request, so it is set
+    /// when the test assembly loads; no_proxy keeps loopback requests direct, so only the fixed hosts of the code
+    /// (user settings, default historical host) reach this port, where the tests that need them start the stand-in.
+    /// </summary>
+    public static readonly int ProxyPort = FreePort();
+
+    [ModuleInitializer]
+    internal static void SetProxy()
+    {
+        Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ProxyPort);
+        Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public static bool WaitFor(Func<bool> condition, int seconds = 15)

@@ -58,7 +58,8 @@ namespace Stubs
 
         void Replay()
         {
-            if (WaitHandle.WaitAny(new[] { _start.WaitHandle, _stop.Token.WaitHandle }) == 1) return;
+            // the first subscription starts the replay, after a moment for the others that come with it
+            if (WaitHandle.WaitAny(new[] { _start.WaitHandle, _stop.Token.WaitHandle }) == 1 || _stop.Token.WaitHandle.WaitOne(500)) return;
             foreach (FeedEvent e in _data.Events)
             {
                 lock (_lock)
