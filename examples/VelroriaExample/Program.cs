@@ -1,10 +1,19 @@
 // Example of the velroria library: streams quotes from a feed server and prints what arrives.
 // Usage: stream SERVER PORT USER PASSWORD MODE SECONDS SYMBOLS   (SERVER "" asks the user-settings service)
+//        history SERVER USER PASSWORD SYMBOL START END           (minute bars, START/END as yyyy-MM-ddTHH:mm)
 using velroria;
+using velroria.Historical.Client;
 
+if (args.Length == 7 && args[0] == "history")
+{
+    var request = new MinuteRequest { Server = args[1], Username = args[2], Password = args[3], Symbol = args[4], Start = DateTime.Parse(args[5]), End = DateTime.Parse(args[6]) };
+    foreach (IMinute bar in request.GetResponse())
+        Console.WriteLine("{0:yyyy-MM-dd HH:mm} open {1} high {2} low {3} close {4} volume {5}", bar.Timestamp, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume);
+    return 0;
+}
 if (args.Length < 8 || args[0] != "stream")
 {
-    Console.WriteLine("usage: stream SERVER PORT USER PASSWORD MODE SECONDS SYMBOLS");
+    Console.WriteLine("usage: stream SERVER PORT USER PASSWORD MODE SECONDS SYMBOLS | history SERVER USER PASSWORD SYMBOL START END");
     return 1;
 }
 Connection.Username = args[3];
