@@ -137,3 +137,99 @@ public class HistoricalTests
         Assert.Equal(231.53f, tick.Fields["close"]);
     }
 }
+
+public class HistoricalRequestTests
+{
+    static T Request<T>(Feed feed, T request) where T : Request => HistoricalTests.Request(feed, request);
+
+    [Fact]
+    public void LatestAndNearbyBars()
+    {
+        using var feed = new Feed();
+        var latest = Request(feed, new LatestMinutesRequest { Symbol = "ESH7,ESM7" });
+        Assert.Equal(new[] { ("ESH7", 33, 5813f), ("ESM7", 33, 5865f) }, latest.GetResponse().Cast<IntradayRecord>().Select(r => (r.Symbol, r.Timestamp.Minute, r.Close)));
+        latest.MaxRecords = 2;
+        Assert.Equal(new[] { 32, 33, 30, 33 }, latest.GetResponse().Cast<IntradayRecord>().Select(r => r.Timestamp.Minute));
+
+        var eod = Request(feed, new LatestEODRequest(EODData.Daily) { Symbol = "IBM" });
+        Assert.Equal(new[] { (new DateTime(2026, 12, 2), 230.1f) }, eod.GetResponse().Cast<EODRecord>().Select(r => (r.Timestamp, r.Close)));
+
+        var nearby = Request(feed, new NearbyMinuteRequest { Symbol = "ESH7", Start = new DateTime(2026, 12, 10, 9, 31, 40) });
+        Assert.Equal(new[] { (new DateTime(2026, 12, 10, 9, 32, 0), 5813.75f) }, nearby.GetResponse().Cast<IntradayRecord>().Select(r => (r.Timestamp, r.Close)));
+    }
+
+    [Fact]
+    public void DateRangesAndEvents()
+    {
+        using var feed = new Feed();
+        var minutes = Request(feed, new MinuteDateRangeRequest { Symbol = "ESH7,ESM7" });
+        Assert.Equal(new[] { ("ESH7", new DateTime(2026, 12, 10)), ("ESM7", new DateTime(2026, 12, 10)) }, minutes.GetResponse().Cast<DateRange>().Select(r => (r.Symbol, r.Start)));
+        var days = Request(feed, new EODDateRangeRequest { Symbol = "IBM" });
+        Assert.Equal(new[] { (new DateTime(2026, 11, 27), new DateTime(2026, 12, 2)) }, days.GetResponse().Cast<DateRange>().Select(r => (r.Start, r.End)));
+
+        var events = Request(feed, new EventRequest { Symbol = "IBM", Dividends = true, Splits = true, SortOrder = SortOrder.Ascending });
+        Assert.Equal(new[] { ("split", "2:1"), ("dividend", "1.68") }, events.GetResponse().Cast<Event>().Select(e => (e.Type, e.Value)));
+        events.Splits = false;
+        events.Earnings = true;
+        Assert.Equal(new[] { "earnings", "dividend" }, events.GetResponse().Cast<Event>().Select(e => e.Type));
+    }
+
+    [Fact]
+    public void ServerFromUserSettingsOrTheDefaultHost()
+    {
+        using var feed = new Feed();
+        string file = Path.GetTempFileName();
+        File.WriteAllText(file, HistoricalTests.History);
+        feed.Server.LoadHistory(file);
+        File.Delete(file);
+        feed.Server.ListenHttp(Feed.ProxyPort);
+        velroria.Connection.RefreshUserInfo();
+        Assert.Equal("127.0.0.1:" + Feed.ProxyPort, velroria.Connection.Properties["PrimaryHistoricalServer"]);
+        var request = new MinuteRequest { Symbol = "ESM7" };
+        Assert.StartsWith("http://127.0.0.1:" + Feed.ProxyPort + "/queryminutes.ashx?", request.QueryString);
+        Assert.Equal(new[] { 5864.25f, 5865f }, request.GetResponse().Cast<Minute>().Select(m => m.Close));
+
+        velroria.Connection.Username = "other";
+        velroria.Connection.Username = "user";
+        Assert.StartsWith("http://history.example/historical/queryminutes.ashx?", request.QueryString);
+        Assert.Equal(new[] { 5864.25f, 5865f }, request.GetResponse().Cast<Minute>().Select(m => m.Close));
+    }
+
+    [Fact]
+    public void AsynchronousDeliveryInBatches()
+    {
+        using var feed = new Feed();
+        var request = Request(feed, new MinuteRequest { Symbol = "ESH7", BatchSize = 3, BatchUnits = BatchUnits.Records });
+        var batches = new List<List<IRecord>>();
+        var statuses = new List<RequestStatus>();
+        request.NewRecord += (s, e) => batches.Add(e.Records);
+        request.StatusChange += (s, e) => statuses.Add(e.CurrentState);
+        request.BeginResponse();
+        Assert.True(Feed.WaitFor(() => request.Status == RequestStatus.Successful));
+        Assert.Equal(new[] { RequestStatus.Started, RequestStatus.Prepared, RequestStatus.Executing, RequestStatus.Receiving }, statuses.Take(4));
+        Assert.Equal(new[] { 3, 1 }, batches.Select(b => b.Count));
+        Assert.Equal(request.GetResponse().Cast<Minute>().Select(m => (m.Timestamp, m.Close)), batches.SelectMany(b => b).Cast<Minute>().Select(m => (m.Timestamp, m.Close)));
+    }
+
+    [Fact]
+    public void CancelEndsTheRequest()
+    {
+        using var feed = new Feed();
+        var request = Request(feed, new TickRequest { Symbol = "ES*1", BatchSize = 1 });
+        int batches = 0;
+        request.NewRecord += (s, e) => { if (Interlocked.Increment(ref batches) == 1) request.Cancel(); };
+        request.BeginResponse();
+        Assert.True(Feed.WaitFor(() => request.Status == RequestStatus.Canceled, 10));
+        Assert.Equal(1, batches);
+    }
+
+    [Fact]
+    public void AsynchronousServerErrorSetsTheMessage()
+    {
+        using var feed = new Feed();
+        var request = Request(feed, new EODRequest(EODData.Daily) { Symbol = "NOPE" });
+        request.BeginResponse();
+        Assert.True(Feed.WaitFor(() => request.Status == RequestStatus.Error));
+        Assert.Equal("Error: unknown symbol NOPE", request.ErrorMessage);
+    }
+}

@@ -71,8 +71,9 @@ namespace Stubs
                     max = 0;
                     break;
                 case "querynearbyminutes.ashx":
+                    // the nearest bar at or after the requested time (the library keeps only bars from the start on)
                     records = Bars(rows("minute"), interval).GroupBy(r => r.Symbol)
-                        .Select(g => g.OrderBy(r => Math.Abs((r.Time - start).Ticks)).First()).Select(r => Minute(r, true)).ToList();
+                        .Select(g => g.FirstOrDefault(r => r.Time >= start) ?? g.Last()).Select(r => Minute(r, true)).ToList();
                     break;
                 case "queryeod.ashx":
                 case "querylatesteod.ashx":
