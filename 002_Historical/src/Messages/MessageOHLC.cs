@@ -23,16 +23,12 @@ namespace velroria.Parser
 
 		public override bool Deserialize(Stream stream)
 		{
-			_stream = stream;
 			bool result = '%' == stream.Buffer[0] && '<' == stream.Buffer[1];
 			if (result)
 			{
 				try
 				{
-					XmlDocument doc = new XmlDocument();
-					doc.XmlResolver = null;
-					doc.LoadXml(System.Text.Encoding.ASCII.GetString(stream.Buffer, 1, stream.Size - 1));
-					XmlElement root = doc.DocumentElement;
+					XmlElement root = LoadXmlRoot(stream);
 
 					_record = '%';
 					_subrecord = 'o';
@@ -41,10 +37,10 @@ namespace velroria.Parser
 					_basecode = CheckBasecode((value.Length > 0) ? value[0] : '\0');
 					_day = UInt16.Parse("0" + root.GetAttribute("day"));
 					_interval = UInt32.Parse("0" + root.GetAttribute("interval"));
-					_open = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("open")), _basecode);
-					_high = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("high")), _basecode);
-					_low = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("low")), _basecode);
-					_close = Stream.ConvertToFloat(UInt32.Parse("0" + root.GetAttribute("close")), _basecode);
+					_open = PriceAttribute(root, "open", _basecode);
+					_high = PriceAttribute(root, "high", _basecode);
+					_low = PriceAttribute(root, "low", _basecode);
+					_close = PriceAttribute(root, "close", _basecode);
 					_volume = UInt32.Parse("0" + root.GetAttribute("volume"));
 					_openInterest = UInt32.Parse("0" + root.GetAttribute("openinterest"));
 					value = root.GetAttribute("time");

@@ -44,14 +44,14 @@ namespace velroria.Parser
 				{
 					_timestamp = DateTime.ParseExact(value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 				}
-				_open = Price(basecode, element, "open");
-				_open2 = Price(basecode, element, "open2");
-				_high = Price(basecode, element, "high");
-				_low = Price(basecode, element, "low");
-				_last = Price(basecode, element, "last");
-				_close = Price(basecode, element, "close");
-				_close2 = Price(basecode, element, "close2");
-				_previous = Price(basecode, element, "previous");
+				_open = Message.PriceAttribute(element, "open", basecode);
+				_open2 = Message.PriceAttribute(element, "open2", basecode);
+				_high = Message.PriceAttribute(element, "high", basecode);
+				_low = Message.PriceAttribute(element, "low", basecode);
+				_last = Message.PriceAttribute(element, "last", basecode);
+				_close = Message.PriceAttribute(element, "close", basecode);
+				_close2 = Message.PriceAttribute(element, "close2", basecode);
+				_previous = Message.PriceAttribute(element, "previous", basecode);
 				_tradeSize = UInt32.Parse("0" + element.GetAttribute("tradesize"));
 				_volume = UInt32.Parse("0" + element.GetAttribute("volume"));
 				_openInterest = UInt32.Parse("0" + element.GetAttribute("openinterest"));
@@ -63,11 +63,6 @@ namespace velroria.Parser
 					System.Diagnostics.Trace.TraceError("Error parsing session of MessageRefresh: {0}", e.Message);
 				return false;
 			}
-		}
-
-		static float Price(char basecode, XmlElement element, string name)
-		{
-			return Stream.ConvertToFloat(UInt32.Parse("0" + element.GetAttribute(name)), basecode);
 		}
 
 		protected UInt16 _day;

@@ -14,16 +14,12 @@ namespace velroria.Parser
 	{
 		public override bool Deserialize(Stream stream)
 		{
-			_stream = stream;
 			bool result = '%' == stream.Buffer[0] && '<' == stream.Buffer[1];
 			if (result)
 			{
 				try
 				{
-					XmlDocument doc = new XmlDocument();
-					doc.XmlResolver = null;
-					doc.LoadXml(System.Text.Encoding.ASCII.GetString(stream.Buffer, 1, stream.Size - 1));
-					XmlElement root = doc.DocumentElement;
+					XmlElement root = LoadXmlRoot(stream);
 
 					_record = '%';
 					_subrecord = 'c';

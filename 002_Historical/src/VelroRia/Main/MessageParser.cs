@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 
 namespace velroria
 {
@@ -169,6 +170,26 @@ namespace velroria
                     }
                 }
                 return bRet;
+            }
+
+            /// <summary>
+            /// Loads the XML of a '%&lt;' message (after the '%') and returns its root element.
+            /// </summary>
+            protected XmlElement LoadXmlRoot(Stream stream)
+            {
+                _stream = stream;
+                XmlDocument doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(System.Text.Encoding.ASCII.GetString(stream.Buffer, 1, stream.Size - 1));
+                return doc.DocumentElement;
+            }
+
+            /// <summary>
+            /// Price attribute of an XML message, an integer scaled by the basecode (empty is 0).
+            /// </summary>
+            internal static float PriceAttribute(XmlElement element, string name, char basecode)
+            {
+                return Stream.ConvertToFloat(UInt32.Parse("0" + element.GetAttribute(name)), basecode);
             }
 
             protected static UInt16 DayCodeToDay(char daycode)
