@@ -35,6 +35,10 @@ public sealed class Feed : IDisposable
 
     public Feed(string data = Data, int delay = 20)
     {
+        // the quote cache outlives Connection.Close: a registered client initializes the connection so that it can be cleared
+        new Client { Filter = Filter.Raw };
+        Connection.ClearCache();
+        Connection.Close();
         File.WriteAllText(_file, data);
         Server = new FeedServer(_file, "user", "pass", delay);
         Port = Server.ListenTcp(0);
@@ -79,7 +83,6 @@ public sealed class Feed : IDisposable
     {
         Server.Dispose();
         Thread.Sleep(100);
-        Connection.ClearCache();
         Connection.Close();
         Connection.Mode = ConnectionMode.Default;
         Connection.Server = "";

@@ -70,8 +70,9 @@ public class LiveDataTests
         raw.NewQuote += (s, e) => rawQuotes++;
         quotesClient.NewEODMessage += (s, e) => eods.Enqueue(e.Message);
         quotesClient.NewTimestamp += (s, e) => times.Enqueue(e.Timestamp);
-        raw.Symbols = "IBM";
         quotesClient.Symbols = "ESH7";
+        Assert.True(Feed.WaitFor(() => quotesClient.GetQuote("ESH7") != null));
+        raw.Symbols = "IBM";
 
         Assert.True(Feed.WaitFor(() => eods.Count >= 2 && times.Count > 0));
         var eod = Assert.IsType<MessageEODOHLCV>(MessageParser.ParseMessage(new Stream(eods.First(m => Encoding.ASCII.GetString(m).Contains("ESH7")))));

@@ -28,13 +28,7 @@ namespace velroria.Parser
 			{
 				try
 				{
-					XmlElement root = LoadXmlRoot(stream);
-
-					_record = '%';
-					_subrecord = 'o';
-					_symbol = root.GetAttribute("symbol");
-					string value = root.GetAttribute("basecode");
-					_basecode = CheckBasecode((value.Length > 0) ? value[0] : '\0');
+					XmlElement root = LoadXmlRoot(stream, 'o');
 					_day = UInt16.Parse("0" + root.GetAttribute("day"));
 					_interval = UInt32.Parse("0" + root.GetAttribute("interval"));
 					_open = PriceAttribute(root, "open", _basecode);
@@ -43,7 +37,7 @@ namespace velroria.Parser
 					_close = PriceAttribute(root, "close", _basecode);
 					_volume = UInt32.Parse("0" + root.GetAttribute("volume"));
 					_openInterest = UInt32.Parse("0" + root.GetAttribute("openinterest"));
-					value = root.GetAttribute("time");
+					string value = root.GetAttribute("time");
 					if (value.Length > 0)
 					{
 						timestamp = DateTime.ParseExact(value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);

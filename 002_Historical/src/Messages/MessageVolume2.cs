@@ -19,13 +19,7 @@ namespace velroria.Parser
 			{
 				try
 				{
-					XmlElement root = LoadXmlRoot(stream);
-
-					_record = '%';
-					_subrecord = 'c';
-					_symbol = root.GetAttribute("symbol");
-					string basecode = root.GetAttribute("basecode");
-					_basecode = CheckBasecode((basecode.Length > 0) ? basecode[0] : '\0');
+					XmlElement root = LoadXmlRoot(stream, 'c');
 					_lastSize = UInt32.Parse("0" + root.GetAttribute("lastsize"));
 					_lastVolume = UInt32.Parse("0" + root.GetAttribute("lastvolume"));
 					_increment = UInt16.Parse("0" + root.GetAttribute("increment"));

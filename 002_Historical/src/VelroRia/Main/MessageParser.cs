@@ -173,15 +173,21 @@ namespace velroria
             }
 
             /// <summary>
-            /// Loads the XML of a '%&lt;' message (after the '%') and returns its root element.
+            /// Loads the XML of a '%&lt;' message (after the '%'), reads its symbol and basecode, and returns its root element.
             /// </summary>
-            protected XmlElement LoadXmlRoot(Stream stream)
+            protected XmlElement LoadXmlRoot(Stream stream, char subrecord)
             {
                 _stream = stream;
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(System.Text.Encoding.ASCII.GetString(stream.Buffer, 1, stream.Size - 1));
-                return doc.DocumentElement;
+                XmlElement root = doc.DocumentElement;
+                _record = '%';
+                _subrecord = subrecord;
+                _symbol = root.GetAttribute("symbol");
+                string basecode = root.GetAttribute("basecode");
+                _basecode = CheckBasecode((basecode.Length > 0) ? basecode[0] : '\0');
+                return root;
             }
 
             /// <summary>
