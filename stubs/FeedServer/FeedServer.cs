@@ -154,14 +154,17 @@ namespace Stubs
         }
 
         /// <summary>Starts the TCP feed on the port (0: a free one) and returns the port.</summary>
-        public int ListenTcp(int port)
+        public int ListenTcp(int port) => Accept(port, ServeTcp);
+
+        /// <summary>Accepts connections on the loopback port (0: a free one), each served on a thread of its own; returns the port.</summary>
+        int Accept(int port, Action<TcpClient> serve)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            _closers.Add(new Closer(listener.Stop));
+            _closers.Add(listener);
             new Thread(() =>
             {
-                try { while (true) { TcpClient c = listener.AcceptTcpClient(); new Thread(() => ServeTcp(c)) { IsBackground = true }.Start(); } }
+                try { while (true) { TcpClient c = listener.AcceptTcpClient(); new Thread(() => serve(c)) { IsBackground = true }.Start(); } }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();
             return ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -278,13 +281,6 @@ namespace Stubs
             _stop.Cancel();
             lock (_lock) foreach (FeedSession s in _sessions.ToArray()) { Remove(s); s.Close(); }
             foreach (IDisposable c in _closers) try { c.Dispose(); } catch (Exception) { }
-        }
-
-        sealed class Closer : IDisposable
-        {
-            readonly Action _close;
-            public Closer(Action close) { _close = close; }
-            public void Dispose() => _close();
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the velroria HTTP servers (the real ones cannot be had here): loopback only.
 // Serves the HTTP feed modes (/stream/apstream.jsx, /stream/apquote.jsx), the user-settings lookup
 // (/getusersettings.php, also asked in absolute form through an http_proxy setting) and the historical requests.
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
@@ -12,19 +11,7 @@ namespace Stubs
         int _httpPort;
 
         /// <summary>Starts the HTTP server on the port (0: a free one) and returns the port.</summary>
-        public int ListenHttp(int port)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            _closers.Add(new Closer(listener.Stop));
-            _httpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            new Thread(() =>
-            {
-                try { while (true) { TcpClient c = listener.AcceptTcpClient(); new Thread(() => ServeHttp(c)) { IsBackground = true }.Start(); } }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
-            return _httpPort;
-        }
+        public int ListenHttp(int port) => _httpPort = Accept(port, ServeHttp);
 
         void ServeHttp(TcpClient client)
         {
