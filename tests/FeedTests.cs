@@ -14,7 +14,8 @@ public class FeedTests
         client.NewQuote += (s, e) => seen.Add(e.Quote.Symbol);
         client.Symbols = "ESH7,IBM";
 
-        Assert.True(Feed.WaitFor(() => client.GetQuote("ESH7")?.Sessions["combined"].Volume == 18 && client.GetQuote("IBM")?.Sessions["combined"].Volume == 300));
+        // the data file's last event is the ESH7 bid size of 15
+        Assert.True(Feed.WaitFor(() => client.GetQuote("ESH7")?.BidSize == 15 && client.GetQuote("IBM")?.Sessions["combined"].Volume == 300));
         Quote es = client.GetQuote("ESH7");
         Session combined = es.Sessions["combined"];
         Assert.Equal((5812.25f, 5812f, 5812.25f, 5813.5f, 5811.75f, 5812.25f, 18u), (combined.Last, es.Bid, es.Ask, combined.High, combined.Low, combined.Open1, combined.Volume));
