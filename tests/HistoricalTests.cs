@@ -153,6 +153,8 @@ public class HistoricalRequestTests
 
         var eod = Request(feed, new LatestEODRequest(EODData.Daily) { Symbol = "IBM" });
         Assert.Equal(new[] { (new DateTime(2026, 12, 2), 230.1f) }, eod.GetResponse().Cast<EODRecord>().Select(r => (r.Timestamp, r.Close)));
+        eod.MaxRecords = 2;
+        Assert.Equal(new[] { (new DateTime(2026, 12, 1), 231.9f), (new DateTime(2026, 12, 2), 230.1f) }, eod.GetResponse().Cast<EODRecord>().Select(r => (r.Timestamp, r.Close)));
 
         var nearby = Request(feed, new NearbyMinuteRequest { Symbol = "ESH7", Start = new DateTime(2026, 12, 10, 9, 31, 40) });
         Assert.Equal(new[] { (new DateTime(2026, 12, 10, 9, 32, 0), 5813.75f) }, nearby.GetResponse().Cast<IntradayRecord>().Select(r => (r.Timestamp, r.Close)));

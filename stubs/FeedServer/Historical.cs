@@ -85,7 +85,7 @@ namespace Stubs
                         Symbol = g.Key.Symbol, Time = g.First().Time, Numbers = new[] { g.First().Numbers[0], g.Max(r => r.Numbers[1]), g.Min(r => r.Numbers[2]),
                             g.Last().Numbers[3], g.Sum(r => r.Numbers[4]), g.Last().Numbers.ElementAtOrDefault(5) }
                     });
-                    if (handler.ToLower() == "querylatesteod.ashx") { days = days.GroupBy(r => r.Symbol).SelectMany(g => g.TakeLast(Math.Max(1, max))); max = 0; }
+                    if (handler.ToLower() == "querylatesteod.ashx") { days = days.GroupBy(r => r.Symbol).SelectMany(g => g.TakeLast(Math.Max(1, max))).ToList(); max = 0; }
                     else days = days.Where(inRange);
                     records = days.Select(r => Record(r.Symbol, r.Time, true, "minute", ("timestamp", r.Time.ToString("yyyy-MM-dd", Inv)),
                         ("open", Num(r.Numbers[0])), ("high", Num(r.Numbers[1])), ("low", Num(r.Numbers[2])), ("close", Num(r.Numbers[3])),
