@@ -40,11 +40,14 @@ public class FeedTests
         {
             var client = new Client();
             int quotes = 0;
+            var errors = new ConcurrentQueue<Error>();
             client.NewQuote += (s, e) => quotes++;
+            client.Error += (s, e) => errors.Enqueue(e.Error);
             client.Symbols = "ESH7";
             Assert.True(Feed.WaitFor(() => statuses.Contains(Status.Error)));
             Thread.Sleep(500);
             Assert.Equal(0, quotes);
+            Assert.Contains(Error.ConnectionFailure, errors);
         }
         finally { Connection.StatusChange -= handler; }
     }

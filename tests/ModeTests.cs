@@ -96,6 +96,8 @@ public class ModeTests
         try
         {
             var client = new Client();
+            var errors = new ConcurrentQueue<Error>();
+            client.Error += (s, e) => errors.Enqueue(e.Error);
             client.Symbols = "ESH7";
             Assert.True(Feed.WaitFor(() => client.GetQuote("ESH7") != null));
             using var other = new TcpClient("127.0.0.1", feed.Port);
@@ -106,6 +108,7 @@ public class ModeTests
 
             Assert.True(Feed.WaitFor(() => statuses.Contains(Status.Error)));
             Assert.Equal(true, Connection.Properties["ClientLockout"]);
+            Assert.Equal(new[] { Error.ServerLockout }, errors);
             Thread.Sleep(3000);
             Assert.DoesNotContain(Status.Retrying, statuses);
             Assert.Equal(Status.Disconnected, statuses.Last());

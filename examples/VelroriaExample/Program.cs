@@ -24,6 +24,7 @@ Connection.Mode = Enum.Parse<ConnectionMode>(args[5], true);
 Connection.StatusChange += (s, e) => Console.WriteLine("status: {0}", e.NewStatus);
 
 var client = new Client();
+client.Error += (s, e) => Console.WriteLine("error: {0} ({1})", e.Error, e.Description);
 client.NewTimestamp += (s, e) => Console.WriteLine("time {0:yyyy-MM-dd HH:mm:ss}", e.Timestamp);
 client.NewQuote += (s, e) =>
 {

@@ -202,6 +202,16 @@ namespace velroria
             if (StatusChange != null) 
                 StatusChange(sender, e);
 
+            if (e.NewStatus == Status.Error)
+            {
+                if (_connector != null && _connector.ClientLockout)
+                    EventError(Error.ServerLockout, "Client locked out by the server");
+                else
+                    EventError(Error.ConnectionFailure, "Connection failed");
+            }
+            else if (e.PreviousStatus == Status.Connected && e.NewStatus == Status.Disconnected)
+                EventError(Error.UnexpectedDisconnection, "Remote host disconnected");
+
             if (e.NewStatus == Net.Status.Connected &&
                 IsListener(_mode) &&
                 _recoverySymbols != null &&
