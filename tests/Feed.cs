@@ -33,17 +33,17 @@ public sealed class Feed : IDisposable
     public readonly int Port;
     readonly string _file = Path.GetTempFileName();
 
-    public Feed(string data = Data, int delay = 20)
+    public Feed(string data = Data, int delay = 20, string password = "pass")
     {
         // the quote cache outlives Connection.Close: a registered client initializes the connection so that it can be cleared
         new Client { Filter = Filter.Raw };
         Connection.ClearCache();
         Connection.Close();
         File.WriteAllText(_file, data);
-        Server = new FeedServer(_file, "user", "pass", delay);
+        Server = new FeedServer(_file, "user", password, delay);
         Port = Server.ListenTcp(0);
         Connection.Username = "user";
-        Connection.Password = "pass";
+        Connection.Password = password;
         Connection.Server = "127.0.0.1";
         Connection.Port = (ushort)Port;
         Connection.Mode = ConnectionMode.TCPClient;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using velroria.Historical.Client;
 using Xunit;
@@ -33,14 +34,14 @@ public class HistoricalTests
         File.Delete(file);
         request.Server = "127.0.0.1:" + feed.Server.ListenHttp(0);
         request.Username = "user";
-        request.Password = "pass";
+        request.Password = velroria.Connection.Password;
         return request;
     }
 
     [Fact]
     public void TicksInRangeInCsvAndXml()
     {
-        using var feed = new Feed();
+        using var feed = new Feed(password: "p&ss");
         var request = Request(feed, new TickRequest { Symbol = "ESH7", Start = new DateTime(2026, 12, 10, 9, 30, 10), End = new DateTime(2026, 12, 10, 10, 0, 0) });
         foreach (DownloadFormat format in new[] { DownloadFormat.Csv, DownloadFormat.Xml })
         {
@@ -135,6 +136,18 @@ public class HistoricalTests
         var tick = new Record((XmlElement)doc.DocumentElement.ChildNodes[1]);
         Assert.Equal((new DateTime(2026, 12, 10, 9, 30, 6), 231.53f, 200), (tick.Date, tick.Close, tick.Volume));
         Assert.Equal(231.53f, tick.Fields["close"]);
+
+        var eod = new EODRecord("IBM,2026-12-01,230.40,232.20,230.00,231.90,3500000,12");
+        Assert.Equal(eod.Fields.FieldNames.Select(f => eod.Fields[f]), eod.Fields.Cast<object>());
+
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(5812.25f, new Tick("2026-12-10 09:30:01,10,G,5812.25,3").Price);
+            Assert.Equal(230.4f, new Record("IBM,12/01/2026,230.40").Close);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }
 
@@ -233,5 +246,10 @@ public class HistoricalRequestTests
         request.BeginResponse();
         Assert.True(Feed.WaitFor(() => request.Status == RequestStatus.Error));
         Assert.Equal("Error: unknown symbol NOPE", request.ErrorMessage);
+
+        var refused = Request(feed, new TickRequest { Symbol = "ESH7" });
+        refused.Server = "127.0.0.1:" + Feed.FreePort();
+        refused.BeginResponse();
+        Assert.True(Feed.WaitFor(() => refused.Status == RequestStatus.Error));
     }
 }

@@ -16,16 +16,22 @@ public class ModeTests
     }
 
     [Theory]
-    [InlineData(ConnectionMode.Default)]
-    [InlineData(ConnectionMode.UDPClient)]
-    [InlineData(ConnectionMode.HTTPStream)]
-    [InlineData(ConnectionMode.HTTPRefresh)]
-    public void ClientModesDeliverQuotes(ConnectionMode mode)
+    [InlineData(ConnectionMode.Default, false)]
+    [InlineData(ConnectionMode.UDPClient, false)]
+    [InlineData(ConnectionMode.HTTPStream, false)]
+    [InlineData(ConnectionMode.HTTPStream, true)]
+    [InlineData(ConnectionMode.HTTPRefresh, false)]
+    public void ClientModesDeliverQuotes(ConnectionMode mode, bool portInServer)
     {
-        using var feed = new Feed();
+        using var feed = new Feed(password: "p&ss");
         Connection.Mode = mode;
         if (mode == ConnectionMode.UDPClient) Connection.Port = (ushort)feed.Server.ListenUdp(0);
-        if (mode == ConnectionMode.HTTPStream || mode == ConnectionMode.HTTPRefresh) Connection.Server = "127.0.0.1:" + feed.Server.ListenHttp(0);
+        if (mode == ConnectionMode.HTTPStream || mode == ConnectionMode.HTTPRefresh)
+        {
+            int port = feed.Server.ListenHttp(0);
+            if (portInServer) Connection.Server = "127.0.0.1:" + port;
+            else Connection.Port = (ushort)port;
+        }
         var client = new Client();
         client.Symbols = "ESH7";
         AssertFinalQuotes(client);
@@ -45,6 +51,25 @@ public class ModeTests
         Thread.Sleep(200);
         feed.Server.Push(new IPEndPoint(IPAddress.Loopback, port), mode == ConnectionMode.TCPListener);
         AssertFinalQuotes(client);
+    }
+
+    [Fact]
+    public void TcpListenerOnABusyPortReportsTheFailure()
+    {
+        using var feed = new Feed();
+        var busy = new System.Net.Sockets.TcpListener(IPAddress.Any, Feed.FreePort());
+        busy.Start();
+        try
+        {
+            Connection.Mode = ConnectionMode.TCPListener;
+            Connection.Port = (ushort)((IPEndPoint)busy.LocalEndpoint).Port;
+            var client = new Client();
+            var errors = new ConcurrentQueue<Error>();
+            client.Error += (s, e) => errors.Enqueue(e.Error);
+            client.Symbols = "ESH7";
+            Assert.True(Feed.WaitFor(() => errors.Contains(Error.ConnectionFailure), 5));
+        }
+        finally { busy.Stop(); }
     }
 
     [Fact]

@@ -153,8 +153,8 @@ namespace velroria.Net
 		{
 		    _username = Connection.Username;
 		    _password = Connection.Password;
-            var query = "http://" + _server + "/stream/apstream.jsx?username=" + _username + "&password=" + _password +
-                        "&version=2&symbols=" + _symbols;
+            var query = "http://" + _server + (80 == _port || _server.Contains(":") ? "" : ":" + _port) + "/stream/apstream.jsx?username=" +
+                        Uri.EscapeDataString(_username) + "&password=" + Uri.EscapeDataString(_password) + "&version=2&symbols=" + Uri.EscapeDataString(_symbols);
 		    _state = new HttpState((HttpWebRequest)WebRequest.Create(query));
 			lock (_state)
 			{

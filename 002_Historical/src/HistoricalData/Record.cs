@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace velroria.HistoricalData
@@ -268,10 +269,10 @@ namespace velroria.HistoricalData
 			//these fields may or may not exist
 			if (4 < fields.Length)
 			{
-				record._open = float.Parse(fields[2]);
-				record._high = float.Parse(fields[3]);
-				record._low = float.Parse(fields[4]);
-				record._close = float.Parse(fields[5]);
+				record._open = float.Parse(fields[2], CultureInfo.InvariantCulture);
+				record._high = float.Parse(fields[3], CultureInfo.InvariantCulture);
+				record._low = float.Parse(fields[4], CultureInfo.InvariantCulture);
+				record._close = float.Parse(fields[5], CultureInfo.InvariantCulture);
 
 				if (6 < fields.Length)
 				{
@@ -283,7 +284,7 @@ namespace velroria.HistoricalData
 			}
 			else
 			{
-				record._close = float.Parse(fields[2]);
+				record._close = float.Parse(fields[2], CultureInfo.InvariantCulture);
 
 				if (3 < fields.Length)
 					record._volume = int.Parse(fields[3]);
@@ -315,7 +316,7 @@ namespace velroria.HistoricalData
 
 				record._date = new DateTime(m, d, y, h, n, sec);
 
-				record._close = float.Parse(xmlRecord.GetAttribute("price"));
+				record._close = float.Parse(xmlRecord.GetAttribute("price"), CultureInfo.InvariantCulture);
 				record._volume = int.Parse(xmlRecord.GetAttribute("size"));
 			}
 			else
@@ -331,10 +332,10 @@ namespace velroria.HistoricalData
 				int s2 = (df.Length > 18) ? int.Parse(df.Substring(17, 2)) : 0;
 				record._date = new DateTime(m, d, y, h, n, s2);
 
-				float.TryParse(xmlRecord.GetAttribute("open"), out record._open);
-				float.TryParse(xmlRecord.GetAttribute("high"), out record._high);
-				float.TryParse(xmlRecord.GetAttribute("low"), out record._low);
-				float.TryParse(xmlRecord.GetAttribute("last"), out record._close);
+				float.TryParse(xmlRecord.GetAttribute("open"), NumberStyles.Float, CultureInfo.InvariantCulture, out record._open);
+				float.TryParse(xmlRecord.GetAttribute("high"), NumberStyles.Float, CultureInfo.InvariantCulture, out record._high);
+				float.TryParse(xmlRecord.GetAttribute("low"), NumberStyles.Float, CultureInfo.InvariantCulture, out record._low);
+				float.TryParse(xmlRecord.GetAttribute("last"), NumberStyles.Float, CultureInfo.InvariantCulture, out record._close);
 				int.TryParse(xmlRecord.GetAttribute("volume"), out record._volume);
 				int.TryParse(xmlRecord.GetAttribute("openinterest"), out record._openInterest);
 			}

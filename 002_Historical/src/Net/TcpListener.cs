@@ -94,6 +94,8 @@ namespace velroria.Net
 			{
 				if ( Connection.TraceErrors )
 					Trace.TraceError( "Error connecting TCP listener: {0}", ex.Message );
+
+				SetStatus( Status.Error );
 			}
 		}
 

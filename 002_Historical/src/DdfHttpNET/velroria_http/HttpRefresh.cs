@@ -37,7 +37,7 @@ namespace velroria.Net
         /// <param name="port">Port</param>
         public HttpRefresh(string server, ushort port)
         {
-            _port = (port != 0) ? port : (ushort)7600;
+            _port = (port != 0) ? port : (ushort)80;
             _server = server;
             InitializeTimer();
         }
@@ -186,7 +186,8 @@ namespace velroria.Net
             _password = Connection.Password;
 
             // get the request and response
-            string url = "http://" + _server + "/stream/apquote.jsx?username=" + _username + "&password=" + _password + "&version=2&symbols=" + _symbols;
+            string url = "http://" + _server + (80 == _port || _server.Contains(":") ? "" : ":" + _port) + "/stream/apquote.jsx?username=" +
+                Uri.EscapeDataString(_username) + "&password=" + Uri.EscapeDataString(_password) + "&version=2&symbols=" + Uri.EscapeDataString(_symbols);
 
             // create request
             _state = new HttpState((HttpWebRequest)WebRequest.Create(url));

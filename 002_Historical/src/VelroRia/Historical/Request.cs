@@ -855,6 +855,8 @@ namespace velroria.Historical.Client
 			{
 				if ( Connection.TraceErrors )
 					Trace.TraceError( "Error getting response from web query to server: {0}", ex.Message );
+
+				SetErrorStatus( ex.Message );
 			}
 		}
 
@@ -1386,7 +1388,7 @@ namespace velroria.Historical.Client
 				"&order=" + _sortOrder.ToString( ).ToLower( ) : "" );
 
 			string url = string.Format( "{0}?username={1}&password={2}&symbol={3}{4}{5}{6}{7}{8}{9}",
-				server, username, password, _symbol, start, end, max, extra, order, format );
+				server, Uri.EscapeDataString( username ), Uri.EscapeDataString( password ), Uri.EscapeDataString( _symbol ), start, end, max, extra, order, format );
 
 			return ( url );
 		}

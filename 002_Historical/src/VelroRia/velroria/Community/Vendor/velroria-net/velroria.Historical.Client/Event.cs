@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections;
 using System.Xml;
 
@@ -148,15 +149,15 @@ namespace velroria.Historical.Client
 			string[] items=s.Split(new char[] {','});
 			if (items.Length<3) throw new Exception("invalid comma separated string");
 			record._symbol=items[0];
-			record._start=DateTime.Parse(items[1]);
-			record._end=DateTime.Parse(items[2]);
+			record._start=DateTime.Parse(items[1],CultureInfo.InvariantCulture);
+			record._end=DateTime.Parse(items[2],CultureInfo.InvariantCulture);
 		}
 		protected internal virtual void Initialize(System.Xml.XmlElement xmlRecord,DateRange record)
 		{
 			if (xmlRecord.Name.ToLower()!="daterange") return;
 			record._symbol=xmlRecord.GetAttribute("symbol");
-			record._start=DateTime.Parse(xmlRecord.GetAttribute("start"));
-			record._end=DateTime.Parse(xmlRecord.GetAttribute("end"));
+			record._start=DateTime.Parse(xmlRecord.GetAttribute("start"),CultureInfo.InvariantCulture);
+			record._end=DateTime.Parse(xmlRecord.GetAttribute("end"),CultureInfo.InvariantCulture);
 		}
 		#endregion
 	}
@@ -317,7 +318,7 @@ namespace velroria.Historical.Client
 			string[] items=s.Split(new char[] {','});
 			if (items.Length<4) throw new Exception("invalid comma separated string");
 			record._symbol=items[0];
-			record._date=DateTime.Parse(items[1]);
+			record._date=DateTime.Parse(items[1],CultureInfo.InvariantCulture);
 			record._type=items[2];
 			record._value=items[3];
 		}
@@ -325,7 +326,7 @@ namespace velroria.Historical.Client
 		{
 			if (xmlRecord.Name.ToLower()!="event") return;
 			record._symbol=xmlRecord.GetAttribute("symbol");
-			record._date=DateTime.Parse(xmlRecord.GetAttribute("date"));
+			record._date=DateTime.Parse(xmlRecord.GetAttribute("date"),CultureInfo.InvariantCulture);
 			record._type=xmlRecord.GetAttribute("type");
 			record._value=xmlRecord.GetAttribute("value");
 		}

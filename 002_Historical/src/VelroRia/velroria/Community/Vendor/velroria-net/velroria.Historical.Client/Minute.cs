@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections;
 using System.Xml;
 
@@ -222,23 +223,23 @@ namespace velroria.Historical.Client
 			s=s.Trim();
 			string[] items=s.Split(',');
 			if (items.Length<6) throw new Exception("invalid comma separated string");
-			record._timestamp=DateTime.Parse(items[0]);
+			record._timestamp=DateTime.Parse(items[0],CultureInfo.InvariantCulture);
 			record._day=Byte.Parse(items[1]);
-			record._open=Single.Parse(items[2]);
-			record._high=Single.Parse(items[3]);
-			record._low=Single.Parse(items[4]);
-			record._close=Single.Parse(items[5]);
+			record._open=Single.Parse(items[2],CultureInfo.InvariantCulture);
+			record._high=Single.Parse(items[3],CultureInfo.InvariantCulture);
+			record._low=Single.Parse(items[4],CultureInfo.InvariantCulture);
+			record._close=Single.Parse(items[5],CultureInfo.InvariantCulture);
 			if (items.Length>6) record._volume=Int64.Parse(items[6]);
 		}
 		private void Initialize(System.Xml.XmlElement xmlRecord, Minute record)
 		{
 			if (xmlRecord.Name.ToLower()!="minute") return;
-			record.Timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"));
+			record.Timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"),CultureInfo.InvariantCulture);
 			Byte.TryParse(xmlRecord.GetAttribute("day"),out record._day);
-			Single.TryParse(xmlRecord.GetAttribute("open"),out record._open);
-			Single.TryParse(xmlRecord.GetAttribute("high"),out record._high);
-			Single.TryParse(xmlRecord.GetAttribute("low"),out record._low);
-			Single.TryParse(xmlRecord.GetAttribute("close"),out record._close);
+			Single.TryParse(xmlRecord.GetAttribute("open"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._open);
+			Single.TryParse(xmlRecord.GetAttribute("high"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._high);
+			Single.TryParse(xmlRecord.GetAttribute("low"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._low);
+			Single.TryParse(xmlRecord.GetAttribute("close"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._close);
 			Int64.TryParse(xmlRecord.GetAttribute("volume"),out record._volume);
 		}
 		private void Parse(byte[] buf, int index, Minute record)
@@ -471,24 +472,24 @@ namespace velroria.Historical.Client
 			string[] items=s.Split(new char[] {','});
 			if (items.Length<6) throw new Exception("invalid comma separated string");
 			record._symbol=items[0];
-			record._timestamp=DateTime.Parse(items[1]);
+			record._timestamp=DateTime.Parse(items[1],CultureInfo.InvariantCulture);
 			record._day=Byte.Parse(items[2]);
-			record._open=Single.Parse(items[3]);
-			record._high=Single.Parse(items[4]);
-			record._low=Single.Parse(items[5]);
-			record._close=Single.Parse(items[6]);
+			record._open=Single.Parse(items[3],CultureInfo.InvariantCulture);
+			record._high=Single.Parse(items[4],CultureInfo.InvariantCulture);
+			record._low=Single.Parse(items[5],CultureInfo.InvariantCulture);
+			record._close=Single.Parse(items[6],CultureInfo.InvariantCulture);
 			if (items.Length>7) record._volume=Int64.Parse(items[7]);
 		}
 		private void Initialize(System.Xml.XmlElement xmlRecord, IntradayRecord record)
 		{
 			if (xmlRecord.Name.ToLower()!="minute") return;
 			record._symbol=xmlRecord.GetAttribute("symbol");
-			record._timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"));
+			record._timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"),CultureInfo.InvariantCulture);
 			Byte.TryParse(xmlRecord.GetAttribute("day"),out record._day);
-			Single.TryParse(xmlRecord.GetAttribute("open"),out record._open);
-			Single.TryParse(xmlRecord.GetAttribute("high"),out record._high);
-			Single.TryParse(xmlRecord.GetAttribute("low"),out record._low);
-			Single.TryParse(xmlRecord.GetAttribute("close"),out record._close);
+			Single.TryParse(xmlRecord.GetAttribute("open"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._open);
+			Single.TryParse(xmlRecord.GetAttribute("high"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._high);
+			Single.TryParse(xmlRecord.GetAttribute("low"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._low);
+			Single.TryParse(xmlRecord.GetAttribute("close"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._close);
 			Int64.TryParse(xmlRecord.GetAttribute("volume"),out record._volume);
 		}
 		private void Parse(byte[] buf, int index, IntradayRecord record)
@@ -644,7 +645,8 @@ namespace velroria.Historical.Client
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return new object[8] {
+			return new object[9] {
+									 _symbol,
 									 _timestamp,
 									 (byte)_timestamp.Day,
 									 _open,
@@ -722,11 +724,11 @@ namespace velroria.Historical.Client
 			string[] items=s.Split(new char[]{','});
 			if (items.Length<6) throw new Exception("invalid comma separated string");
 			record._symbol=items[0];
-			record._timestamp=DateTime.Parse(items[1]);
-			record._open=Single.Parse(items[2]);
-			record._high=Single.Parse(items[3]);
-			record._low=Single.Parse(items[4]);
-			record._close=Single.Parse(items[5]);
+			record._timestamp=DateTime.Parse(items[1],CultureInfo.InvariantCulture);
+			record._open=Single.Parse(items[2],CultureInfo.InvariantCulture);
+			record._high=Single.Parse(items[3],CultureInfo.InvariantCulture);
+			record._low=Single.Parse(items[4],CultureInfo.InvariantCulture);
+			record._close=Single.Parse(items[5],CultureInfo.InvariantCulture);
 			if (items.Length>6) 
 			{
 				record._volume=Int64.Parse(items[6]);
@@ -738,11 +740,11 @@ namespace velroria.Historical.Client
 		{
 			if (xmlRecord.Name.ToLower()!="minute") return;
 			record._symbol=xmlRecord.GetAttribute("symbol");
-			record._timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"));
-			Single.TryParse(xmlRecord.GetAttribute("open"),out record._open);
-			Single.TryParse(xmlRecord.GetAttribute("high"),out record._high);
-			Single.TryParse(xmlRecord.GetAttribute("low"),out record._low);
-			Single.TryParse(xmlRecord.GetAttribute("close"),out record._close);
+			record._timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"),CultureInfo.InvariantCulture);
+			Single.TryParse(xmlRecord.GetAttribute("open"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._open);
+			Single.TryParse(xmlRecord.GetAttribute("high"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._high);
+			Single.TryParse(xmlRecord.GetAttribute("low"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._low);
+			Single.TryParse(xmlRecord.GetAttribute("close"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._close);
 			Int64.TryParse(xmlRecord.GetAttribute("volume"),out record._volume);
 			Int32.TryParse(xmlRecord.GetAttribute("openinterest"),out record._openInterest);
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using System.Collections;
 
@@ -184,19 +185,19 @@ namespace velroria.Historical.Client
 			s=s.Trim();
 			var items=s.Split(new char[] {','});
 			if (items.Length<5) throw new Exception("invalid comma separated string");
-			record._timestamp=DateTime.Parse(items[0]);
+			record._timestamp=DateTime.Parse(items[0],CultureInfo.InvariantCulture);
 			record._day=byte.Parse(items[1]);
 			record._session=char.Parse(items[2]);
-			record._price=float.Parse(items[3]);
+			record._price=float.Parse(items[3],CultureInfo.InvariantCulture);
 			record._size=int.Parse(items[4]);
 		}
 		protected internal virtual void Initialize(System.Xml.XmlElement xmlRecord,Tick record)
 		{
 			if (xmlRecord.Name.ToLower()!="tick") return;
-			record.Timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"));
+			record.Timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"),CultureInfo.InvariantCulture);
 			byte.TryParse(xmlRecord.GetAttribute("day"),out record._day);
 			char.TryParse(xmlRecord.GetAttribute("session"),out record._session);
-			float.TryParse(xmlRecord.GetAttribute("price"),out record._price);
+			float.TryParse(xmlRecord.GetAttribute("price"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._price);
 			int.TryParse(xmlRecord.GetAttribute("size"),out record._size);
 		}
 		protected internal virtual void Parse(byte[] buf,int index,Tick record)
