@@ -35,6 +35,23 @@ public class ParserTests
 
         var bar = Assert.IsType<MessageOHLC>(Parse("%<OHLC symbol=\"ESH7\" basecode=\"A\" day=\"11\" interval=\"60\" open=\"583000\" high=\"583500\" low=\"582750\" close=\"583250\" volume=\"40\" time=\"20261211093100\"/>"));
         Assert.Equal(("ESH7", 60u, 5830f, 5835f, 5827.5f, 5832.5f, 40u, new DateTime(2026, 12, 11, 9, 31, 0)), (bar.Symbol, bar.Interval, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, bar.Timestamp));
+
+        Assert.Null(Parse("\x01" + "3ESH7,B\x02" + "AM11,581225J9,581200,12,0G\x03"));
+    }
+
+    [Fact]
+    public void NumbersEndingTheBufferAndRenamedSymbolsParse()
+    {
+        Stream Digits(string text) => new Stream(Encoding.ASCII.GetBytes(text));
+        Assert.True(Digits("42").ExtractFromString(out byte b) && b == 42);
+        Assert.True(Digits("4200").ExtractFromString(out ushort u) && u == 4200);
+        Assert.True(Digits("420000").ExtractFromString(out uint ui) && ui == 420000);
+        Stream signed = Digits("-42");
+        Assert.True(signed.ExtractFromString(out int i) && i == -42 && signed.RemSize == 0);
+
+        var symbol = new Symbol("IBM");
+        symbol.Name = "";
+        Assert.Equal(Symbol.TypeConstants.Empty, symbol.Type);
     }
 
     [Fact]

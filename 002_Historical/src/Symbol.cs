@@ -101,6 +101,7 @@ namespace velroria
 			_month = (char)0;
 			_year = 0;
 			_strike = 0;   
+			_type = TypeConstants.Empty;
 		}
 		
 		public static bool IsValid(string symbol)

@@ -56,6 +56,7 @@ namespace velroria.Parser
 			if (retValue)
 			{
 				_delay = (char)delay;
+				retValue = false;
 				
 				if( (_deleteOpen1 = (stream.Buffer[stream.Current] == '-' && !Char.IsDigit((char)stream.Buffer[stream.Current + 1]) && stream.MoveCurrent(2)) ) || stream.ExtractFromString(out _open1, _basecode) )
 				if( (_deleteHigh = (stream.Buffer[stream.Current] == '-' && !Char.IsDigit((char)stream.Buffer[stream.Current + 1]) && stream.MoveCurrent(2)) ) || stream.ExtractFromString(out _high, _basecode) )
@@ -70,8 +71,7 @@ namespace velroria.Parser
 				if( (_deleteSettle= (stream.Buffer[stream.Current] == '-' && !Char.IsDigit((char)stream.Buffer[stream.Current + 1]) && stream.MoveCurrent(2)) ) || stream.ExtractFromString(out _settle, _basecode) )
 				if( (_deletePreviousVolume = (stream.Buffer[stream.Current] == '-' && !Char.IsDigit((char)stream.Buffer[stream.Current + 1]) && stream.MoveCurrent(2)) ) || stream.ExtractFromString(out _previousVolume) )
 				if( (_deletePreviousOpenInterest = (stream.Buffer[stream.Current] == '-' && !Char.IsDigit((char)stream.Buffer[stream.Current + 1]) && stream.MoveCurrent(2)) ) || stream.ExtractFromString(out _previousOpenInterest) )
-				if( (_deleteCurrentVolume = (stream.Buffer[stream.Current] == '-' && !Char.IsDigit((char)stream.Buffer[stream.Current + 1]) && stream.MoveCurrent(2)) ) || stream.ExtractFromString(out _currentVolume) ){}
-				else retValue = false;
+				if( (_deleteCurrentVolume = (stream.Buffer[stream.Current] == '-' && !Char.IsDigit((char)stream.Buffer[stream.Current + 1]) && stream.MoveCurrent(2)) ) || stream.ExtractFromString(out _currentVolume) ) retValue = true;
 			}
 			return retValue;
 		}

@@ -36,7 +36,7 @@ namespace velroria.Parser
                 {
                     float price = 0.0f;
                     UInt32 size = 0;
-                    if (!(stream.ExtractFromString(out price, _basecode) && stream.MoveCurrent(-1) && stream.Extract(out delay) && Char.IsUpper((char)delay) && stream.ExtractFromString(out size))) break;
+                    if (!(stream.ExtractFromString(out price, _basecode) && stream.MoveCurrent(-1) && stream.Extract(out delay) && Char.IsUpper((char)delay) && stream.ExtractFromString(out size))) { retValue = false; break; }
                     
                     byte index = 0;
                     if (delay < 'K')

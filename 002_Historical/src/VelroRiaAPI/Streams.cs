@@ -250,7 +250,7 @@ namespace velroria.Parser
                 success = true;
                 byte c; ushort i; ushort value16 = 0;
                 i = 0;
-                for (; success == true && (i < digits || digits == 0); i++)
+                for (; success == true && (i < digits || digits == 0) && _current + i < Size; i++)
                 {
                     c = _buffer[_current + i];
                     if (Char.IsDigit((char)c))
@@ -268,7 +268,7 @@ namespace velroria.Parser
                 if (success == true)
                 {
                     value = (byte)value16;
-                    _current += digits > 0 ? digits : (ushort)(i + 1);
+                    Current = (ushort)(_current + (digits > 0 ? digits : i + 1));
                 }
             }
             return success;
@@ -296,7 +296,7 @@ namespace velroria.Parser
                 success = true;
                 byte c; ushort i; uint value32 = 0;
                 i = 0;
-                for (; success == true && (i < digits || digits == 0); i++)
+                for (; success == true && (i < digits || digits == 0) && _current + i < Size; i++)
                 {
                     c = _buffer[_current + i];
                     if (Char.IsDigit((char)c))
@@ -314,7 +314,7 @@ namespace velroria.Parser
                 if (success == true)
                 {
                     value = (ushort)value32;
-                    _current += digits > 0 ? digits : (ushort)(i + 1);
+                    Current = (ushort)(_current + (digits > 0 ? digits : i + 1));
                 }
             }
             return success;
@@ -357,12 +357,12 @@ namespace velroria.Parser
                         }
                     }
                     else
-                        success = false;
+                        break; // the buffer ran out
                 }
                 if (success == true)
                 {
                     value = value32;
-                    _current += digits > 0 ? digits : (ushort)(i + 1);
+                    Current = (ushort)(_current + (digits > 0 ? digits : i + 1));
                 }
             }
             return success;
@@ -408,12 +408,12 @@ namespace velroria.Parser
                         }
                     }
                     else
-                        success = false;
+                        break; // the buffer ran out
                 }
                 if (success == true)
                 {
                     value = isSigned ? -(int)value32 : (int)value32;
-                    _current += digits > 0 ? digits : (ushort)(i + 1);
+                    Current = (ushort)(_current + (digits > 0 ? digits : i + 1));
                 }
             }
             return success;
