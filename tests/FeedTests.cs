@@ -62,5 +62,15 @@ public class FeedTests
         client.Symbols = "ES*2";
         Assert.True(Feed.WaitFor(() => seen.TryGetValue("ESH7", out float h) && h == 5812.25f && seen.TryGetValue("ESM7", out float m) && m == 5864.25f));
         Assert.False(seen.ContainsKey("ESU7"));
+
+        int changes = 0;
+        client.SymbolsChanged += (s, e) => changes++;
+        client.Symbols = "ES*2";
+        Assert.Equal(0, changes);
+        var other = new Client();
+        var third = new ConcurrentDictionary<string, float>();
+        other.NewQuote += (s, e) => third[e.Quote.Symbol] = e.Quote.Sessions["combined"].Last;
+        other.Symbols = "ES*,ES*3";
+        Assert.True(Feed.WaitFor(() => third.TryGetValue("ESU7", out float u) && u == 5917f));
     }
 }

@@ -54,6 +54,15 @@ public class LiveDataTests
         Assert.Equal(new DateTime(2026, 12, 10, 9, 31, 0), first.Timestamp);
         OHLCQuote last = Connection.GetOHLCQuote("ESH7");
         Assert.Equal((5812.25f, 5812.25f, 6u), (last.Open, last.Close, last.Volume));
+
+        int changes = 0;
+        var quotes = new ConcurrentDictionary<string, float>();
+        client.SymbolsChanged += (s, e) => changes++;
+        client.NewQuote += (s, e) => quotes[e.Quote.Symbol] = e.Quote.Sessions["combined"].Last;
+        client.Symbols = "ESH7=sO,ES*=s,ES*3=s";
+        client.Symbols = "ESH7=sO,ES*=s,ES*3=s";
+        Assert.Equal(1, changes);
+        Assert.True(Feed.WaitFor(() => quotes.TryGetValue("ESU7", out float u) && u == 5917f));
     }
 
     [Fact]

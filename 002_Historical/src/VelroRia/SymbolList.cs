@@ -108,7 +108,7 @@ namespace velroria
                     {
                         foreach (Entry entry in dictionary.Values)
                         {
-                            if (!_symbols.ContainsKey(entry.Symbol) || !entry.Equals(_symbols[entry.Symbol]))
+                            if (!_symbols.ContainsKey(entry.Root) || !entry.Equals(_symbols[entry.Root]))
                             {
                                 _symbols = dictionary;
                                 _wildcards = Wildcards();
@@ -268,14 +268,23 @@ namespace velroria
                     }
                     foreach (Entry entry in entries.Values)
                     {
-                        if (!_symbols.ContainsKey(entry.Symbol))
+                        if (!_symbols.ContainsKey(entry.Root))
                         {
-                            _symbols.Add(entry.Symbol, entry);
+                            _symbols.Add(entry.Root, entry);
                             changed = true;
                         }
                         else
                         {
-                            Entry current = _symbols[entry.Symbol];
+                            Entry current = _symbols[entry.Root];
+                            if (!current.Filter.Contains(entry.Filter))
+                            {
+                                if (current.Filter.Length > 0)
+                                {
+                                    current.Filter += ",";
+                                }
+                                current.Filter += entry.Filter;
+                                changed = true;
+                            }
                             if (!current.Books && entry.Books)
                             {
                                 current.Books = true;
@@ -517,7 +526,7 @@ namespace velroria
                 {
                     for (ushort i = 1; i < filters.Length; i++)
                     {
-                        result = result + "," + _symbol.Substring(0, _symbol.Length - 2) + filters[i];
+                        result = result + "," + _root + filters[i];
                     }
                 }
                 return result;
@@ -543,7 +552,7 @@ namespace velroria
                 if (obj is Entry)
                 {
                     Entry objEntry = (Entry)obj;
-                    result = (objEntry._symbol == _symbol && objEntry._books == _books && objEntry._volume == _volume);
+                    result = (objEntry._symbol == _symbol && objEntry._books == _books && objEntry._volume == _volume && objEntry._filter == _filter);
                 }
                 return result;
             }
@@ -568,7 +577,7 @@ namespace velroria
                         switch (type)
                         {
                             case velroria.Symbol.TypeConstants.Future:
-                                result = ("^F" == part || ('*' == part[0] && Char.IsDigit(part[1])));
+                                result = ("^F" == part || (part.Length > 1 && '*' == part[0] && Char.IsDigit(part[1])));
                                 break;
                             case velroria.Symbol.TypeConstants.FutureOption:
                                 result = part.StartsWith("^O");

@@ -95,7 +95,7 @@ namespace velroria
                     {
                         foreach (Entry e in symbols.Values)
                         {
-                            if (_symbols.ContainsKey(e.Symbol) == false || e.Equals(_symbols[e.Symbol]) == false)
+                            if (_symbols.ContainsKey(e.Root) == false || e.Equals(_symbols[e.Root]) == false)
                             {
                                 _symbols = symbols;
                                 _wildcards = Wildcards();
@@ -226,14 +226,20 @@ namespace velroria
                     }
                     foreach (Entry e in addList.Values)
                     {
-                        if (_symbols.ContainsKey(e.Symbol) == false)
+                        if (_symbols.ContainsKey(e.Root) == false)
                         {
-                            _symbols.Add(e.Symbol, e);
+                            _symbols.Add(e.Root, e);
                             fannedOut = true;
                         }
                         else
                         {
-                            Entry existing = _symbols[e.Symbol];
+                            Entry existing = _symbols[e.Root];
+                            if (existing.Filter.Contains(e.Filter) == false)
+                            {
+                                if (existing.Filter.Length > 0) existing.Filter += ",";
+                                existing.Filter += e.Filter;
+                                fannedOut = true;
+                            }
                             if (existing.QuoteRefresh == false && e.QuoteRefresh == true)
                             {
                                 existing.QuoteRefresh = true;
@@ -344,7 +350,7 @@ namespace velroria
                 {
                     foreach (Entry oldEntry in this._symbols.Values)
                     {
-                        if (newList.ContainsSymbol(oldEntry.Symbol) == false)
+                        if (newList.ContainsSymbol(oldEntry.Root) == false)
                         {
                             oldEntry.ClearOptions();
                             if (changes.Length > 0) changes += ",";
@@ -366,8 +372,8 @@ namespace velroria
                 {
                     foreach (Entry newEntry in newListEx._symbols.Values)
                     {
-                        if (this._symbols == null || this._symbols.ContainsKey(newEntry.Symbol) == false
-                            || newEntry.Equals(this._symbols[newEntry.Symbol]) == false)
+                        if (this._symbols == null || this._symbols.ContainsKey(newEntry.Root) == false
+                            || newEntry.Equals(this._symbols[newEntry.Root]) == false)
                         {
                             if (changes.Length > 0) changes += ",";
                             changes += newEntry.ToString();
@@ -553,7 +559,7 @@ namespace velroria
                 if (tokens.Length > 1)
                 {
                     for (ushort i = 1; i < tokens.Length; i++)
-                        s += "," + _symbol.Substring(0, _symbol.Length - 2) + tokens[i];
+                        s += "," + _root + tokens[i];
                 }
                 s += "=";
                 if (_quoteRefresh) s += "s";
@@ -584,7 +590,8 @@ namespace velroria
                         && other._bookRefresh == _bookRefresh
                         && other._bookStreaming == _bookStreaming
                         && other._ohlc == _ohlc
-                        && other._volume == _volume;
+                        && other._volume == _volume
+                        && other._filter == _filter;
                 }
                 return equal;
             }
@@ -604,7 +611,7 @@ namespace velroria
                         switch (type)
                         {
                             case velroria.Symbol.TypeConstants.Future:
-                                includes = "^F" == s || ('*' == s[0] && Char.IsDigit(s[1]));
+                                includes = "^F" == s || (s.Length > 1 && '*' == s[0] && Char.IsDigit(s[1]));
                                 break;
                             case velroria.Symbol.TypeConstants.FutureOption:
                                 includes = s.StartsWith("^O");
