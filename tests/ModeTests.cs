@@ -57,7 +57,7 @@ public class ModeTests
     public void TcpListenerOnABusyPortReportsTheFailure()
     {
         using var feed = new Feed();
-        var busy = new System.Net.Sockets.TcpListener(IPAddress.Any, Feed.FreePort());
+        var busy = new System.Net.Sockets.TcpListener(IPAddress.Any, 0);
         busy.Start();
         try
         {
