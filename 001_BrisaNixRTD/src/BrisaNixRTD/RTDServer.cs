@@ -63,8 +63,8 @@ namespace BrisaNix.RTD
         /// <returns>RTD connect data</returns>
         public object ConnectData(int topicId, ref object[] strings, ref bool getNewValues)
         {
-            string s = (strings.Length > 0) ? strings.GetValue(0).ToString() : string.Empty;
-            string t = (strings.Length > 1) ? strings.GetValue(1).ToString() : string.Empty;
+            string s = (strings.Length > 0) ? strings[0].ToString() : string.Empty;
+            string t = (strings.Length > 1) ? strings[1].ToString() : string.Empty;
 
             object result = null;
 
@@ -257,7 +257,7 @@ namespace BrisaNix.RTD
             Connection.Server = _server;
             Connection.Port = (ushort)_port;
 
-            velroria.ConnectionMode mode = default(velroria.ConnectionMode);
+            velroria.ConnectionMode mode = velroria.ConnectionMode.Default;
             if (!string.IsNullOrEmpty(_connectionMode))
             {
                 try
@@ -403,7 +403,7 @@ namespace BrisaNix.RTD
                         StartData();
 
                         // Return current status
-                        result = "status=" + "Started";
+                        result = "status=Started";
                     }
 
                     // Stop command
@@ -413,7 +413,7 @@ namespace BrisaNix.RTD
                         StopData();
 
                         // Return current status
-                        result = "status=" + "Stopped";
+                        result = "status=Stopped";
                     }
                 }
                 else
@@ -478,7 +478,7 @@ namespace BrisaNix.RTD
             Connection.StatusChange += new Connection.StatusChangeEventHandler(this.Connection_StatusChange);
             _client.NewQuote += new Client.NewQuoteEventHandler(this._client_NewQuote);
             _client.NewTimestamp += new Client.NewTimestampEventHandler(this._client_NewTimestamp);
-            _client.Filter = default(Filter);
+            _client.Filter = Filter.Filtered;
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using velroria;
 
 namespace BrisaNix.RTD
 {

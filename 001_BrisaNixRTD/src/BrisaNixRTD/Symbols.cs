@@ -156,7 +156,7 @@ namespace BrisaNix.RTD
         /// <returns>True is symbol is valid; otherwise false</returns>
         internal static bool IsValidSymbol(string symbol)
         {
-            return (!symbol.Contains("*") || IsValidWildcard(symbol)) ? true : false;
+            return !symbol.Contains("*") || IsValidWildcard(symbol);
         }
 
         /// <summary>
