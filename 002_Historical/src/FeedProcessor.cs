@@ -24,7 +24,7 @@ namespace velroria
 				}
 			}
 		}
-		public delegate void NewTimestampEventHandler(object sender, FeedProcessor.NewTimestampEventArgs e);
+		public delegate void NewTimestampEventHandler(object sender, NewTimestampEventArgs e);
 		public class NewQuoteEventArgs : EventArgs
 		{
 			protected Quote _quote;
@@ -40,7 +40,7 @@ namespace velroria
 				}
 			}
 		}
-		public delegate void NewQuoteEventHandler(object sender, FeedProcessor.NewQuoteEventArgs e);
+		public delegate void NewQuoteEventHandler(object sender, NewQuoteEventArgs e);
 		public class NewBookQuoteEventArgs : EventArgs
 		{
 			protected BookQuote _bookQuote;
@@ -56,7 +56,7 @@ namespace velroria
 				}
 			}
 		}
-		public delegate void NewBookQuoteEventHandler(object sender, FeedProcessor.NewBookQuoteEventArgs e);
+		public delegate void NewBookQuoteEventHandler(object sender, NewBookQuoteEventArgs e);
 		public class NewOHLCQuoteEventArgs : EventArgs
 		{
 			protected OHLCQuote _ohlcQuote;
@@ -72,17 +72,17 @@ namespace velroria
 				}
 			}
 		}
-		public delegate void NewOHLCQuoteEventHandler(object sender, FeedProcessor.NewOHLCQuoteEventArgs e);
-		private FeedProcessor.NewTimestampEventHandler NewTimestampEvent;
-		private FeedProcessor.NewQuoteEventHandler NewQuoteEvent;
-		private FeedProcessor.NewBookQuoteEventHandler NewBookQuoteEvent;
-		private FeedProcessor.NewOHLCQuoteEventHandler NewOHLCQuoteEvent;
-		private static DateTime _timestamp = FeedProcessor.CSTNow();
+		public delegate void NewOHLCQuoteEventHandler(object sender, NewOHLCQuoteEventArgs e);
+		private NewTimestampEventHandler NewTimestampEvent;
+		private NewQuoteEventHandler NewQuoteEvent;
+		private NewBookQuoteEventHandler NewBookQuoteEvent;
+		private NewOHLCQuoteEventHandler NewOHLCQuoteEvent;
+		private static DateTime _timestamp = CSTNow();
 		private static Dictionary<string, Quote> _quotes = new Dictionary<string, Quote>();
 		private static Dictionary<string, BookQuote> _bookQuotes = new Dictionary<string, BookQuote>();
 		private static Dictionary<string, CumulativeVolume> _cumulativeVolumes = new Dictionary<string, CumulativeVolume>();
 		private static Dictionary<string, OHLCQuote> _ohlcQuotes = new Dictionary<string, OHLCQuote>();
-		public event FeedProcessor.NewTimestampEventHandler NewTimestamp
+		public event NewTimestampEventHandler NewTimestamp
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
@@ -95,7 +95,7 @@ namespace velroria
 				this.NewTimestampEvent -= value;
 			}
 		}
-		public event FeedProcessor.NewQuoteEventHandler NewQuote
+		public event NewQuoteEventHandler NewQuote
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
@@ -108,7 +108,7 @@ namespace velroria
 				this.NewQuoteEvent -= value;
 			}
 		}
-		public event FeedProcessor.NewBookQuoteEventHandler NewBookQuote
+		public event NewBookQuoteEventHandler NewBookQuote
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
@@ -121,7 +121,7 @@ namespace velroria
 				this.NewBookQuoteEvent -= value;
 			}
 		}
-		public event FeedProcessor.NewOHLCQuoteEventHandler NewOHLCQuote
+		public event NewOHLCQuoteEventHandler NewOHLCQuote
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
@@ -138,35 +138,35 @@ namespace velroria
 		{
 			get
 			{
-				return FeedProcessor._quotes;
+				return _quotes;
 			}
 		}
 		public Dictionary<string, BookQuote> BookQuotes
 		{
 			get
 			{
-				return FeedProcessor._bookQuotes;
+				return _bookQuotes;
 			}
 		}
 		public Dictionary<string, OHLCQuote> OHLCQuotes
 		{
 			get
 			{
-				return FeedProcessor._ohlcQuotes;
+				return _ohlcQuotes;
 			}
 		}
 		public Dictionary<string, CumulativeVolume> CumulativeVolumes
 		{
 			get
 			{
-				return FeedProcessor._cumulativeVolumes;
+				return _cumulativeVolumes;
 			}
 		}
 		public void ClearCache()
 		{
-			FeedProcessor._quotes = new Dictionary<string, Quote>();
-			FeedProcessor._bookQuotes = new Dictionary<string, BookQuote>();
-			FeedProcessor._cumulativeVolumes = new Dictionary<string, CumulativeVolume>();
+			_quotes = new Dictionary<string, Quote>();
+			_bookQuotes = new Dictionary<string, BookQuote>();
+			_cumulativeVolumes = new Dictionary<string, CumulativeVolume>();
 		}
 		private static DateTime CSTNow()
 		{
@@ -176,28 +176,28 @@ namespace velroria
 		{
 			if (this.NewTimestampEvent != null)
 			{
-				this.NewTimestampEvent(this, new FeedProcessor.NewTimestampEventArgs(timestamp));
+				this.NewTimestampEvent(this, new NewTimestampEventArgs(timestamp));
 			}
 		}
 		private void EventNewQuote(Quote quote)
 		{
 			if (this.NewQuoteEvent != null)
 			{
-				this.NewQuoteEvent(this, new FeedProcessor.NewQuoteEventArgs(quote));
+				this.NewQuoteEvent(this, new NewQuoteEventArgs(quote));
 			}
 		}
 		private void EventNewBookQuote(BookQuote bookQuote)
 		{
 			if (this.NewBookQuoteEvent != null)
 			{
-				this.NewBookQuoteEvent(this, new FeedProcessor.NewBookQuoteEventArgs(bookQuote));
+				this.NewBookQuoteEvent(this, new NewBookQuoteEventArgs(bookQuote));
 			}
 		}
 		private void EventNewOHLCQuote(OHLCQuote ohlcQuote)
 		{
 			if (this.NewOHLCQuoteEvent != null)
 			{
-				this.NewOHLCQuoteEvent(this, new FeedProcessor.NewOHLCQuoteEventArgs(ohlcQuote));
+				this.NewOHLCQuoteEvent(this, new NewOHLCQuoteEventArgs(ohlcQuote));
 			}
 		}
 		public bool ProcessMessage(Parser.Message message)
@@ -246,11 +246,7 @@ namespace velroria
 			{
 				if (Connection.TraceErrors)
 				{
-					Trace.TraceError("Error processing message: {0}\nSource: {1}", new object[]
-					{
-						ex.Message,
-						(message.Stream != null) ? Encoding.ASCII.GetString(message.Stream.Buffer) : "empty"
-					});
+					Trace.TraceError("Error processing message: {0}\nSource: {1}", ex.Message, (message.Stream != null) ? Encoding.ASCII.GetString(message.Stream.Buffer) : "empty");
 				}
 				result = false;
 			}
@@ -287,7 +283,7 @@ namespace velroria
 				}
 				if (quote != null)
 				{
-					if (0 != (int)message.Day)
+					if (0 != message.Day)
 					{
 						Session currentSession = quote.Sessions["combined"];
 						if (currentSession != null)
@@ -449,13 +445,13 @@ namespace velroria
 			ohlcQuote.Close = messageOHLC.Close;
 			ohlcQuote.Volume = messageOHLC.Volume;
 			ohlcQuote.OpenInterest = messageOHLC.OpenInterest;
-			if (FeedProcessor._ohlcQuotes.ContainsKey(ohlcQuote.Symbol))
+			if (_ohlcQuotes.ContainsKey(ohlcQuote.Symbol))
 			{
-				FeedProcessor._ohlcQuotes[ohlcQuote.Symbol] = ohlcQuote;
+				_ohlcQuotes[ohlcQuote.Symbol] = ohlcQuote;
 			}
 			else
 			{
-				FeedProcessor._ohlcQuotes.Add(ohlcQuote.Symbol, ohlcQuote);
+				_ohlcQuotes.Add(ohlcQuote.Symbol, ohlcQuote);
 			}
 			this.EventNewOHLCQuote(ohlcQuote);
 			return result;
@@ -463,7 +459,7 @@ namespace velroria
 		private bool ProcessTimestamp(Parser.MessageTimestamp message)
 		{
 			bool result = true;
-			FeedProcessor._timestamp = message.Timestamp;
+			_timestamp = message.Timestamp;
 			this.EventNewTimestamp(message.Timestamp);
 			return result;
 		}
@@ -472,7 +468,7 @@ namespace velroria
 			bool result = true;
 			quote.Record = message.Record;
 			quote.Subrecord = message.Subrecord;
-			if (0 == (int)quote.Unitcode)
+			if (0 == quote.Unitcode)
 			{
 				quote.Unitcode = message.Basecode;
 			}
@@ -481,14 +477,14 @@ namespace velroria
 			quote.Exchange = message.Exchange;
 			quote.Source = ((message.Stream != null) ? ((byte[])message.Stream.Buffer.Clone()) : null);
 			bool hasExchangeTimestamp = message.Timestamp != DateTime.MinValue;
-			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && FeedProcessor._timestamp != DateTime.MinValue) ? FeedProcessor._timestamp.AddMinutes((double)(0 - (byte)message.Delay)) : FeedProcessor._timestamp;
+			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && _timestamp != DateTime.MinValue) ? _timestamp.AddMinutes(-(byte)message.Delay) : _timestamp;
 			DateTime timestamp = this.AdjustTimestamp(hasExchangeTimestamp ? message.Timestamp : delayedTimestamp, message.Symbol, hasExchangeTimestamp);
 			Session currentSession = quote.Sessions["combined"];
 			Session previousSession = quote.Sessions["previous"];
 			Session targetSession = null;
 			char element = message.Element;
 			char modifier = message.Modifier;
-			if (currentSession != null && (0 == (int)currentSession.Day || 0 == (int)this.SessionDayCompare(currentSession.Day, message.Day)))
+			if (currentSession != null && (0 == currentSession.Day || 0 == this.SessionDayCompare(currentSession.Day, message.Day)))
 			{
 				quote.Timestamp = timestamp;
 				if ('0' == element && '<' == modifier)
@@ -562,7 +558,7 @@ namespace velroria
 			}
 			else
 			{
-				if (previousSession != null && (0 == (int)previousSession.Day || 0 == (int)this.SessionDayCompare(previousSession.Day, message.Day)))
+				if (previousSession != null && (0 == previousSession.Day || 0 == this.SessionDayCompare(previousSession.Day, message.Day)))
 				{
 					targetSession = previousSession;
 					previousSession = null;
@@ -586,7 +582,7 @@ namespace velroria
 			}
 			if (targetSession != null)
 			{
-				if (0 == (int)targetSession.Day)
+				if (0 == targetSession.Day)
 				{
 					targetSession.Day = message.Day;
 				}
@@ -836,7 +832,7 @@ namespace velroria
 			bool result = true;
 			quote.Record = message.Record;
 			quote.Subrecord = message.Subrecord;
-			if (0 == (int)quote.Unitcode)
+			if (0 == quote.Unitcode)
 			{
 				quote.Unitcode = message.Basecode;
 			}
@@ -846,12 +842,12 @@ namespace velroria
 			quote.Source = ((message.Stream != null) ? ((byte[])message.Stream.Buffer.Clone()) : null);
 			bool updateTimestamp = '1' == message.Subrecord || '6' == message.Subrecord;
 			bool hasExchangeTimestamp = message.Timestamp != DateTime.MinValue;
-			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && FeedProcessor._timestamp != DateTime.MinValue) ? FeedProcessor._timestamp.AddMinutes((double)(0 - (byte)message.Delay)) : FeedProcessor._timestamp;
+			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && _timestamp != DateTime.MinValue) ? _timestamp.AddMinutes(-(byte)message.Delay) : _timestamp;
 			DateTime timestamp = this.AdjustTimestamp(hasExchangeTimestamp ? message.Timestamp : delayedTimestamp, message.Symbol, hasExchangeTimestamp);
 			Session currentSession = quote.Sessions["combined"];
 			Session previousSession = quote.Sessions["previous"];
 			Session targetSession = null;
-			if (currentSession != null && (0 == (int)currentSession.Day || 0 == (int)this.SessionDayCompare(currentSession.Day, message.Day)))
+			if (currentSession != null && (0 == currentSession.Day || 0 == this.SessionDayCompare(currentSession.Day, message.Day)))
 			{
 				quote.Timestamp = timestamp;
 				if (message.DeleteAsk || 0f != message.Ask)
@@ -866,7 +862,7 @@ namespace velroria
 			}
 			else
 			{
-				if (previousSession != null && (0 == (int)previousSession.Day || 0 == (int)this.SessionDayCompare(previousSession.Day, message.Day)))
+				if (previousSession != null && (0 == previousSession.Day || 0 == this.SessionDayCompare(previousSession.Day, message.Day)))
 				{
 					targetSession = previousSession;
 					previousSession = null;
@@ -874,7 +870,7 @@ namespace velroria
 			}
 			if (targetSession != null)
 			{
-				if (0 == (int)targetSession.Day)
+				if (0 == targetSession.Day)
 				{
 					targetSession.Day = message.Day;
 				}
@@ -958,11 +954,11 @@ namespace velroria
 						}
 					}
 				}
-				if (0 != (int)message.Day)
+				if (0 != message.Day)
 				{
 					targetSession.Day = message.Day;
 				}
-				if (0 != (int)message.Session)
+				if (0 != message.Session)
 				{
 					targetSession.TradeSession = message.Session.ToString();
 				}
@@ -990,7 +986,7 @@ namespace velroria
 			bool result = true;
 			quote.Record = message.Record;
 			quote.Subrecord = message.Subrecord;
-			if (0 == (int)quote.Unitcode)
+			if (0 == quote.Unitcode)
 			{
 				quote.Unitcode = message.Basecode;
 			}
@@ -999,13 +995,13 @@ namespace velroria
 			quote.Exchange = message.Exchange;
 			quote.Source = ((message.Stream != null) ? ((byte[])message.Stream.Buffer.Clone()) : null);
 			bool hasExchangeTimestamp = message.Timestamp != DateTime.MinValue;
-			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && FeedProcessor._timestamp != DateTime.MinValue) ? FeedProcessor._timestamp.AddMinutes((double)(0 - (byte)message.Delay)) : FeedProcessor._timestamp;
+			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && _timestamp != DateTime.MinValue) ? _timestamp.AddMinutes(-(byte)message.Delay) : _timestamp;
 			DateTime timestamp = this.AdjustTimestamp(hasExchangeTimestamp ? message.Timestamp : delayedTimestamp, message.Symbol, hasExchangeTimestamp);
 			Session currentSession = quote.Sessions["combined"];
 			Session previousSession = quote.Sessions["previous"];
-			if (currentSession != null && (0 == (int)currentSession.Day || 0 == (int)this.SessionDayCompare(currentSession.Day, message.Day)))
+			if (currentSession != null && (0 == currentSession.Day || 0 == this.SessionDayCompare(currentSession.Day, message.Day)))
 			{
-				if (0 == (int)currentSession.Day)
+				if (0 == currentSession.Day)
 				{
 					currentSession.Day = message.Day;
 				}
@@ -1035,9 +1031,9 @@ namespace velroria
 			}
 			else
 			{
-				if (previousSession != null && (0 == (int)previousSession.Day || 0 == (int)this.SessionDayCompare(previousSession.Day, message.Day)))
+				if (previousSession != null && (0 == previousSession.Day || 0 == this.SessionDayCompare(previousSession.Day, message.Day)))
 				{
-					if (0 == (int)previousSession.Day)
+					if (0 == previousSession.Day)
 					{
 						previousSession.Day = message.Day;
 					}
@@ -1059,7 +1055,7 @@ namespace velroria
 			bool result = true;
 			quote.Record = message.Record;
 			quote.Subrecord = message.Subrecord;
-			if (0 == (int)quote.Unitcode)
+			if (0 == quote.Unitcode)
 			{
 				quote.Unitcode = message.Basecode;
 			}
@@ -1068,12 +1064,12 @@ namespace velroria
 			quote.Exchange = message.Exchange;
 			quote.Source = ((message.Stream != null) ? ((byte[])message.Stream.Buffer.Clone()) : null);
 			bool hasExchangeTimestamp = message.Timestamp != DateTime.MinValue;
-			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && FeedProcessor._timestamp != DateTime.MinValue) ? FeedProcessor._timestamp.AddMinutes((double)(0 - (byte)message.Delay)) : FeedProcessor._timestamp;
+			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && _timestamp != DateTime.MinValue) ? _timestamp.AddMinutes(-(byte)message.Delay) : _timestamp;
 			DateTime timestamp = this.AdjustTimestamp(hasExchangeTimestamp ? message.Timestamp : delayedTimestamp, message.Symbol, hasExchangeTimestamp);
 			Session currentSession = quote.Sessions["combined"];
-			if (currentSession != null && (0 == (int)currentSession.Day || 0 == (int)this.SessionDayCompare(currentSession.Day, message.Day)))
+			if (currentSession != null && (0 == currentSession.Day || 0 == this.SessionDayCompare(currentSession.Day, message.Day)))
 			{
-				if (0 == (int)currentSession.Day)
+				if (0 == currentSession.Day)
 				{
 					currentSession.Day = message.Day;
 				}
@@ -1098,7 +1094,7 @@ namespace velroria
 			bool result = true;
 			quote.Record = message.Record;
 			quote.Subrecord = message.Subrecord;
-			if (0 == (int)quote.Unitcode)
+			if (0 == quote.Unitcode)
 			{
 				quote.Unitcode = message.Basecode;
 			}
@@ -1107,13 +1103,13 @@ namespace velroria
 			quote.Exchange = message.Exchange;
 			quote.Source = ((message.Stream != null) ? ((byte[])message.Stream.Buffer.Clone()) : null);
 			bool hasExchangeTimestamp = message.Timestamp != DateTime.MinValue;
-			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && FeedProcessor._timestamp != DateTime.MinValue) ? FeedProcessor._timestamp.AddMinutes((double)(0 - (byte)message.Delay)) : FeedProcessor._timestamp;
+			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && _timestamp != DateTime.MinValue) ? _timestamp.AddMinutes(-(byte)message.Delay) : _timestamp;
 			DateTime timestamp = this.AdjustTimestamp(hasExchangeTimestamp ? message.Timestamp : delayedTimestamp, message.Symbol, hasExchangeTimestamp);
 			Session currentSession = quote.Sessions["combined"];
 			Session previousSession = quote.Sessions["previous"];
-			if (currentSession != null && (0 == (int)currentSession.Day || 0 == (int)this.SessionDayCompare(currentSession.Day, message.Day)))
+			if (currentSession != null && (0 == currentSession.Day || 0 == this.SessionDayCompare(currentSession.Day, message.Day)))
 			{
-				if (0 == (int)currentSession.Day)
+				if (0 == currentSession.Day)
 				{
 					currentSession.Day = message.Day;
 				}
@@ -1130,9 +1126,9 @@ namespace velroria
 			}
 			else
 			{
-				if (previousSession != null && (0 == (int)previousSession.Day || 0 == (int)this.SessionDayCompare(previousSession.Day, message.Day)))
+				if (previousSession != null && (0 == previousSession.Day || 0 == this.SessionDayCompare(previousSession.Day, message.Day)))
 				{
-					if (0 == (int)previousSession.Day)
+					if (0 == previousSession.Day)
 					{
 						previousSession.Day = message.Day;
 					}
@@ -1152,12 +1148,12 @@ namespace velroria
 		private bool ProcessMessage3B(BookQuote bookQuote, Parser.Message3B message)
 		{
 			bool result = false;
-			if (0 == (int)bookQuote.Unitcode)
+			if (0 == bookQuote.Unitcode)
 			{
 				bookQuote.Unitcode = message.Basecode;
 			}
 			bool hasExchangeTimestamp = message.Timestamp != DateTime.MinValue;
-			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && FeedProcessor._timestamp != DateTime.MinValue) ? FeedProcessor._timestamp.AddMinutes((double)(0 - (byte)message.Delay)) : FeedProcessor._timestamp;
+			DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && _timestamp != DateTime.MinValue) ? _timestamp.AddMinutes(-(byte)message.Delay) : _timestamp;
 			DateTime timestamp = this.AdjustTimestamp(hasExchangeTimestamp ? message.Timestamp : delayedTimestamp, message.Symbol, hasExchangeTimestamp);
 			bookQuote.Timestamp = timestamp;
 			bookQuote.Source = ((message.Stream != null) ? ((byte[])message.Stream.Buffer.Clone()) : null);
@@ -1167,16 +1163,16 @@ namespace velroria
 			bookQuote.AskSizes = ((message.AskSizes != null) ? ((uint[])message.AskSizes.Clone()) : null);
 			if (bookQuote.AskPrices != null && bookQuote.AskSizes != null && askPrices != null && askSizes != null)
 			{
-				for (ushort index = 0; index < (ushort)bookQuote.AskSizes.Length; index += 1)
+				for (ushort index = 0; index < bookQuote.AskSizes.Length; index += 1)
 				{
-					if (index >= (ushort)message.AskSizes.Length)
+					if (index >= message.AskSizes.Length)
 					{
 						break;
 					}
-					if (0u == bookQuote.AskSizes[(int)index] && 0f != askPrices[(int)index])
+					if (0u == bookQuote.AskSizes[index] && 0f != askPrices[index])
 					{
-						bookQuote.AskSizes[(int)index] = askSizes[(int)index];
-						bookQuote.AskPrices[(int)index] = askPrices[(int)index];
+						bookQuote.AskSizes[index] = askSizes[index];
+						bookQuote.AskPrices[index] = askPrices[index];
 					}
 				}
 			}
@@ -1186,16 +1182,16 @@ namespace velroria
 			bookQuote.BidSizes = ((message.BidSizes != null) ? ((uint[])message.BidSizes.Clone()) : null);
 			if (bookQuote.BidPrices != null && bookQuote.BidSizes != null && bidPrices != null && bidSizes != null)
 			{
-				for (ushort index = 0; index < (ushort)bookQuote.BidSizes.Length; index += 1)
+				for (ushort index = 0; index < bookQuote.BidSizes.Length; index += 1)
 				{
-					if (index >= (ushort)message.BidSizes.Length)
+					if (index >= message.BidSizes.Length)
 					{
 						break;
 					}
-					if (0u == bookQuote.BidSizes[(int)index] && 0f != bidPrices[(int)index])
+					if (0u == bookQuote.BidSizes[index] && 0f != bidPrices[index])
 					{
-						bookQuote.BidSizes[(int)index] = bidSizes[(int)index];
-						bookQuote.BidPrices[(int)index] = bidPrices[(int)index];
+						bookQuote.BidSizes[index] = bidSizes[index];
+						bookQuote.BidPrices[index] = bidPrices[index];
 					}
 				}
 			}
@@ -1205,11 +1201,11 @@ namespace velroria
 		private bool ProcessMessageBook(BookQuote bookQuote, Parser.MessageBook message)
 		{
 			bool result = true;
-			if (0 == (int)bookQuote.Unitcode)
+			if (0 == bookQuote.Unitcode)
 			{
 				bookQuote.Unitcode = message.Basecode;
 			}
-			bookQuote.Timestamp = this.AdjustTimestamp(FeedProcessor._timestamp, message.Symbol, false);
+			bookQuote.Timestamp = this.AdjustTimestamp(_timestamp, message.Symbol, false);
 			bookQuote.Source = ((message.Stream != null) ? ((byte[])message.Stream.Buffer.Clone()) : null);
 			bookQuote.AskPrices = (float[])message.AskPrices.Clone();
 			bookQuote.AskSizes = (uint[])message.AskSizes.Clone();
@@ -1220,7 +1216,7 @@ namespace velroria
 		private bool ProcessMessageVolume(CumulativeVolume volume, Parser.MessageVolume message)
 		{
 			bool result = true;
-			if (0 == (int)volume.Unitcode)
+			if (0 == volume.Unitcode)
 			{
 				volume.Unitcode = message.Basecode;
 			}
@@ -1241,7 +1237,7 @@ namespace velroria
 			bool result = true;
 			quote.Record = message.Record;
 			quote.Subrecord = message.Subrecord;
-			if (0 == (int)quote.Unitcode)
+			if (0 == quote.Unitcode)
 			{
 				quote.Unitcode = message.Basecode;
 			}
@@ -1308,7 +1304,7 @@ namespace velroria
 			bool result = true;
 			quote.Record = message.Record;
 			quote.Subrecord = message.Subrecord;
-			if (0 == (int)quote.Unitcode)
+			if (0 == quote.Unitcode)
 			{
 				quote.Unitcode = message.Basecode;
 			}
@@ -1457,7 +1453,7 @@ namespace velroria
 			try
 			{
 				quote = new Quote();
-				DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && FeedProcessor._timestamp != DateTime.MinValue) ? FeedProcessor._timestamp.AddMinutes((double)(0 - (byte)delay)) : FeedProcessor._timestamp;
+				DateTime delayedTimestamp = (Connection.TimestampDelayEnabled && _timestamp != DateTime.MinValue) ? _timestamp.AddMinutes(-(byte)delay) : _timestamp;
 				DateTime timestamp = this.AdjustTimestamp(delayedTimestamp, symbol, false);
 				quote.Symbol = symbol;
 				quote.Timestamp = timestamp;
@@ -1468,13 +1464,13 @@ namespace velroria
 				previousSession.Timestamp = timestamp;
 				quote.AddSession("combined", currentSession);
 				quote.AddSession("previous", previousSession);
-				if (FeedProcessor._quotes.ContainsKey(quote.Symbol))
+				if (_quotes.ContainsKey(quote.Symbol))
 				{
-					FeedProcessor._quotes[quote.Symbol] = quote;
+					_quotes[quote.Symbol] = quote;
 				}
 				else
 				{
-					FeedProcessor._quotes.Add(quote.Symbol, quote);
+					_quotes.Add(quote.Symbol, quote);
 				}
 			}
 			catch (Exception ex)
@@ -1482,11 +1478,7 @@ namespace velroria
 				quote = null;
 				if (Connection.TraceErrors)
 				{
-					Trace.TraceError("Error creating new quote object for symbol '{0}': {1}", new object[]
-					{
-						symbol,
-						ex.Message
-					});
+					Trace.TraceError("Error creating new quote object for symbol '{0}': {1}", symbol, ex.Message);
 				}
 			}
 			return quote;
@@ -1498,13 +1490,13 @@ namespace velroria
 			{
 				bookQuote = new BookQuote();
 				bookQuote.Symbol = symbol;
-				if (FeedProcessor._bookQuotes.ContainsKey(bookQuote.Symbol))
+				if (_bookQuotes.ContainsKey(bookQuote.Symbol))
 				{
-					FeedProcessor._bookQuotes[bookQuote.Symbol] = bookQuote;
+					_bookQuotes[bookQuote.Symbol] = bookQuote;
 				}
 				else
 				{
-					FeedProcessor._bookQuotes.Add(bookQuote.Symbol, bookQuote);
+					_bookQuotes.Add(bookQuote.Symbol, bookQuote);
 				}
 			}
 			catch (Exception ex)
@@ -1512,11 +1504,7 @@ namespace velroria
 				bookQuote = null;
 				if (Connection.TraceErrors)
 				{
-					Trace.TraceError("Error creating new book quote object for symbol '{0}': {1}", new object[]
-					{
-						symbol,
-						ex.Message
-					});
+					Trace.TraceError("Error creating new book quote object for symbol '{0}': {1}", symbol, ex.Message);
 				}
 			}
 			return bookQuote;
@@ -1528,13 +1516,13 @@ namespace velroria
 			{
 				cumulativeVolume = new CumulativeVolume();
 				cumulativeVolume.Symbol = symbol;
-				if (FeedProcessor._cumulativeVolumes.ContainsKey(cumulativeVolume.Symbol))
+				if (_cumulativeVolumes.ContainsKey(cumulativeVolume.Symbol))
 				{
-					FeedProcessor._cumulativeVolumes[cumulativeVolume.Symbol] = cumulativeVolume;
+					_cumulativeVolumes[cumulativeVolume.Symbol] = cumulativeVolume;
 				}
 				else
 				{
-					FeedProcessor._cumulativeVolumes.Add(cumulativeVolume.Symbol, cumulativeVolume);
+					_cumulativeVolumes.Add(cumulativeVolume.Symbol, cumulativeVolume);
 				}
 			}
 			catch (Exception ex)
@@ -1542,11 +1530,7 @@ namespace velroria
 				cumulativeVolume = null;
 				if (Connection.TraceErrors)
 				{
-					Trace.TraceError("Error creating new cumulative volume object for symbol '{0}': {1}", new object[]
-					{
-						symbol,
-						ex.Message
-					});
+					Trace.TraceError("Error creating new cumulative volume object for symbol '{0}': {1}", symbol, ex.Message);
 				}
 			}
 			return cumulativeVolume;
@@ -1556,17 +1540,14 @@ namespace velroria
 			Quote result = null;
 			try
 			{
-				result = (FeedProcessor._quotes.ContainsKey(symbol) ? FeedProcessor._quotes[symbol] : null);
+				result = (_quotes.ContainsKey(symbol) ? _quotes[symbol] : null);
 			}
 			catch
 			{
 				result = null;
 				if (Connection.TraceInfo)
 				{
-					Trace.TraceInformation("Quote for symbol '{0}' not found.", new object[]
-					{
-						symbol
-					});
+					Trace.TraceInformation("Quote for symbol '{0}' not found.", symbol);
 				}
 			}
 			return result;
@@ -1576,17 +1557,14 @@ namespace velroria
 			BookQuote result = null;
 			try
 			{
-				result = (FeedProcessor._bookQuotes.ContainsKey(symbol) ? FeedProcessor._bookQuotes[symbol] : null);
+				result = (_bookQuotes.ContainsKey(symbol) ? _bookQuotes[symbol] : null);
 			}
 			catch
 			{
 				result = null;
 				if (Connection.TraceInfo)
 				{
-					Trace.TraceInformation("Book quote for symbol '{0}' not found.", new object[]
-					{
-						symbol
-					});
+					Trace.TraceInformation("Book quote for symbol '{0}' not found.", symbol);
 				}
 			}
 			return result;
@@ -1596,17 +1574,14 @@ namespace velroria
 			CumulativeVolume result = null;
 			try
 			{
-				result = (FeedProcessor._cumulativeVolumes.ContainsKey(symbol) ? FeedProcessor._cumulativeVolumes[symbol] : null);
+				result = (_cumulativeVolumes.ContainsKey(symbol) ? _cumulativeVolumes[symbol] : null);
 			}
 			catch
 			{
 				result = null;
 				if (Connection.TraceInfo)
 				{
-					Trace.TraceInformation("Cumulative volume for symbol '{0}' not found.", new object[]
-					{
-						symbol
-					});
+					Trace.TraceInformation("Cumulative volume for symbol '{0}' not found.", symbol);
 				}
 			}
 			return result;
