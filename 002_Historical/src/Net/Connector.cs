@@ -546,7 +546,7 @@ namespace velroria.Net
 											suppress = true;
 										}	
 									}
-									else if(0x43 == rcvdBytes[0] && bytes < 50)
+									else if('C' == rcvdBytes[0] && bytes < 50)
 									{
 										string sresponse = System.Text.Encoding.ASCII.GetString(rcvdBytes, 0, bytes);
 										if(sresponse.StartsWith("CIP Lockout"))
@@ -610,7 +610,7 @@ namespace velroria.Net
 
 				bool trying = Status.Connected == this.Status || Status.Connecting == this.Status;
 
-				if(10054 == se.ErrorCode)
+				if((int)SocketError.ConnectionReset == se.ErrorCode)
 				{
 					// w32 forcible disconnection
 					SetStatus(Status.Disconnected);

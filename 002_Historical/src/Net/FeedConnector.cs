@@ -462,8 +462,7 @@ namespace velroria.Net
                     // on the message when running in server mode
                     if (_fullStream.RemSize < _fullStream.Size)
                     {
-                        Parser.Stream tfs = new Parser.Stream(_fullStream.Buffer, _fullStream.Current, _fullStream.RemSize);
-                        _fullStream = tfs; tfs = null;
+                        _fullStream = new Parser.Stream(_fullStream.Buffer, _fullStream.Current, _fullStream.RemSize);
                     }
 
                     // Fire the event for incoming data
@@ -483,13 +482,13 @@ namespace velroria.Net
                         do
                         {
                             ushort packetStart = _fullStream.Find(
-                                (byte)1 /* SOH is at beginning of all packets*/
+                                (byte)Parser.Message.Delimiters.Start /* SOH is at beginning of all packets*/
                                 );
                             if (packetStart < _fullStream.Size)
                             {
                                 _fullStream.Current = packetStart;
                                 ushort eccChar = _fullStream.Find(
-                                    (byte)3 /* ECC (End Code for Communications) is at end of all packets */
+                                    (byte)Parser.Message.Delimiters.End /* ECC (End Code for Communications) is at end of all packets */
                                     );
                                 bool skip_ecc = (eccChar < _fullStream.Size);
                                 // for TCP, make sure we don't find ETX in the ts
@@ -516,7 +515,7 @@ namespace velroria.Net
                                 if (skip_ecc)
                                 {
                                     // make sure data between SOH and ETX is legit
-                                    ushort prevStart = _fullStream.FindLast((byte)1, (ushort)(_fullStream.Current + 1), eccChar);
+                                    ushort prevStart = _fullStream.FindLast((byte)Parser.Message.Delimiters.Start, (ushort)(_fullStream.Current + 1), eccChar);
                                     if (prevStart < eccChar)
                                     {
                                         // detached crap
@@ -567,7 +566,7 @@ namespace velroria.Net
                                             {
                                                 try
                                                 {
-                                                    ts_yr = (ushort)((ushort)(2000) + (ushort)(ts_yr & 0x3f));
+                                                    ts_yr = (ushort)(2000 + (ts_yr & 0x3f));
                                                     tsClient = new DateTime(ts_yr, ts_mon & 0x3f, ts_day & 0x3f, ts_hrs & 0x3f, ts_min & 0x3f, ts_sec & 0x3f, ts_msec);
                                                 }
                                                 catch
@@ -590,7 +589,7 @@ namespace velroria.Net
                                             eccChar += 9;
                                         }
                                         // handle IBM timestamp fubar
-                                        else if ((eccChar + 10 >= _fullStream.Size) || (_fullStream.Buffer[eccChar + 10] == (byte)('\x01')))
+                                        else if ((eccChar + 10 >= _fullStream.Size) || (_fullStream.Buffer[eccChar + 10] == (byte)Parser.Message.Delimiters.Start))
                                         {
 #if TRACE
                                             if (Connection.TraceWarnings)
@@ -673,7 +672,7 @@ namespace velroria.Net
                 {
                     try
                     {
-                        ts_yr = (ushort)((ushort)(2000) + (ushort)(ts_yr & 0x3f));
+                        ts_yr = (ushort)(2000 + (ts_yr & 0x3f));
                         ret = new DateTime(ts_yr, ts_mon & 0x3f, ts_day & 0x3f, ts_hrs & 0x3f, ts_min & 0x3f, ts_sec & 0x3f, ts_msec);
                     }
                     catch
@@ -797,8 +796,7 @@ namespace velroria.Net
                     // on the message when running in server mode
                     if (_fullStream.RemSize < _fullStream.Size)
                     {
-                        Parser.Stream tfs = new Parser.Stream(_fullStream.Buffer, _fullStream.Current, _fullStream.RemSize);
-                        _fullStream = tfs; tfs = null;
+                        _fullStream = new Parser.Stream(_fullStream.Buffer, _fullStream.Current, _fullStream.RemSize);
                     }
 
                     // Fire the event for incoming data
@@ -818,13 +816,13 @@ namespace velroria.Net
                         do
                         {
                             ushort packetStart = _fullStream.Find(
-                                (byte)1 /* SOH is at beginning of all packets*/
+                                (byte)Parser.Message.Delimiters.Start /* SOH is at beginning of all packets*/
                                 );
                             if (packetStart < _fullStream.Size)
                             {
                                 _fullStream.Current = packetStart;
                                 ushort eccChar = _fullStream.Find(
-                                    (byte)3 /* ECC (End Code for Communications) is at end of all packets */
+                                    (byte)Parser.Message.Delimiters.End /* ECC (End Code for Communications) is at end of all packets */
                                     );
                                 bool skip_ecc = (eccChar < _fullStream.Size);
                                 // for TCP, make sure we don't find ETX in the ts
@@ -851,7 +849,7 @@ namespace velroria.Net
                                 if (skip_ecc)
                                 {
                                     // make sure data between SOH and ETX is legit
-                                    ushort prevStart = _fullStream.FindLast((byte)1, (ushort)(_fullStream.Current + 1), eccChar);
+                                    ushort prevStart = _fullStream.FindLast((byte)Parser.Message.Delimiters.Start, (ushort)(_fullStream.Current + 1), eccChar);
                                     if (prevStart < eccChar)
                                     {
                                         // detached crap
@@ -902,7 +900,7 @@ namespace velroria.Net
                                             {
                                                 try
                                                 {
-                                                    ts_yr = (ushort)((ushort)(2000) + (ushort)(ts_yr & 0x3f));
+                                                    ts_yr = (ushort)(2000 + (ts_yr & 0x3f));
                                                     tsClient = new DateTime(ts_yr, ts_mon & 0x3f, ts_day & 0x3f, ts_hrs & 0x3f, ts_min & 0x3f, ts_sec & 0x3f, ts_msec);
                                                 }
                                                 catch
@@ -925,7 +923,7 @@ namespace velroria.Net
                                             eccChar += 9;
                                         }
                                         // handle IBM timestamp fubar
-                                        else if ((eccChar + 10 >= _fullStream.Size) || (_fullStream.Buffer[eccChar + 10] == (byte)('\x01')))
+                                        else if ((eccChar + 10 >= _fullStream.Size) || (_fullStream.Buffer[eccChar + 10] == (byte)Parser.Message.Delimiters.Start))
                                         {
 #if TRACE
                                             if (Connection.TraceWarnings)

@@ -17,31 +17,31 @@ namespace velroria.Parser
             
             if (retValue)
             {
-                byte delay = 0, count=0, count2=0;
-                retValue = stream.Extract(out count) && (Char.IsDigit((char)count) || 'A' == count) && stream.Extract(out count2) && (Char.IsDigit((char)count2) || 'A' == count2);
+                byte tag = 0, bidCount=0, askCount=0;
+                retValue = stream.Extract(out bidCount) && (Char.IsDigit((char)bidCount) || 'A' == bidCount) && stream.Extract(out askCount) && (Char.IsDigit((char)askCount) || 'A' == askCount);
                 if (retValue)
                 {
-                    count = (byte)((0x41 != count) ? (count - '0') : 10);
-                    count2 = (byte)((0x41 != count2) ? (count2 - '0') : 10);
-                    retValue = (count + count2 == 0) ? true : stream.Extract(out delay) && ',' == delay;
+                    bidCount = (byte)(('A' != bidCount) ? (bidCount - '0') : 10);
+                    askCount = (byte)(('A' != askCount) ? (askCount - '0') : 10);
+                    retValue = (bidCount + askCount == 0) ? true : stream.Extract(out tag) && ',' == tag;
                 }
                 if (retValue)
                 {
-                    _askPrices = (count2 > 0) ? new float[count2] : null;
-                    _askSizes = (count2 > 0) ? new UInt32[count2] : null;
-                    _bidPrices = (count > 0) ? new float[count] : null;
-                    _bidSizes = (count > 0) ? new UInt32[count] : null;
+                    _askPrices = (askCount > 0) ? new float[askCount] : null;
+                    _askSizes = (askCount > 0) ? new UInt32[askCount] : null;
+                    _bidPrices = (bidCount > 0) ? new float[bidCount] : null;
+                    _bidSizes = (bidCount > 0) ? new UInt32[bidCount] : null;
                 }
-                for (ushort i = 0; retValue && i < count + count2; i++)
+                for (ushort i = 0; retValue && i < bidCount + askCount; i++)
                 {
                     float price = 0.0f;
                     UInt32 size = 0;
-                    if (!(stream.ExtractFromString(out price, _basecode) && stream.MoveCurrent(-1) && stream.Extract(out delay) && Char.IsUpper((char)delay) && stream.ExtractFromString(out size))) { retValue = false; break; }
+                    if (!(stream.ExtractFromString(out price, _basecode) && stream.MoveCurrent(-1) && stream.Extract(out tag) && Char.IsUpper((char)tag) && stream.ExtractFromString(out size))) { retValue = false; break; }
                     
                     byte index = 0;
-                    if (delay < 'K')
+                    if (tag < 'K')
                     {
-                        index = (byte)('J' - delay);
+                        index = (byte)('J' - tag);
                         if (index < 10)
                         {
                             _askPrices[index] = price;
@@ -51,7 +51,7 @@ namespace velroria.Parser
                     }
                     else
                     {
-                        index = (byte)(delay - 'K');
+                        index = (byte)(tag - 'K');
                         if (index < 10)
                         {
                             _bidPrices[index] = price;

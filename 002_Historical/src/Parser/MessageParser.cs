@@ -14,9 +14,9 @@ namespace velroria.Parser
 				throw new Exception("Invalid message - size too small (< 2).");
 			}
 
-			if(0x01 == stream.Buffer[0] && 0x03 == stream.Buffer[stream.Size - 1])
+			if((byte)Message.Delimiters.Start == stream.Buffer[0] && (byte)Message.Delimiters.End == stream.Buffer[stream.Size - 1])
 			{
-				if(0x23 == stream.Buffer[1])
+				if('#' == stream.Buffer[1])
 				{
 					ddf = new MessageTimestamp();
 					msgType = "MessageTimestamp";
@@ -180,7 +180,7 @@ namespace velroria.Parser
 					}
 
 					dm.Stream = null;	// don't need header anymore
-				} ;
+				}
 			}
 			else if('%' == stream.Buffer[0] && stream.Size >= 4)
 			{
@@ -255,7 +255,6 @@ namespace velroria.Parser
 			{
 				if(ddf.Deserialize(stream))
 				{
-					DateTime time = stream.Timestamp;
 					if(stream.Timestamp != DateTime.MinValue)
 					{
 						ddf.Timestamp = stream.Timestamp;
@@ -270,7 +269,7 @@ namespace velroria.Parser
 					else
 					{
 						ddf = null;
-						     throw new Exception("Deserialization of message type '" + msgType + "' failed.");
+						throw new Exception("Deserialization of message type '" + msgType + "' failed.");
 					}
 				}
 			}

@@ -1,5 +1,4 @@
 using System;
-using velroria.Parser;
 
 namespace velroria.Parser
 {
@@ -16,9 +15,9 @@ namespace velroria.Parser
             stream.Current = 0;
 
             if ( 
-                stream.Extract(out recordTag) && 1 == recordTag && 
+                stream.Extract(out recordTag) && (byte)Delimiters.Start == recordTag && 
                 stream.Extract(out tag) && '#' == tag && 
-                3 == stream.Buffer[stream.Size-1] &&
+                (byte)Delimiters.End == stream.Buffer[stream.Size-1] &&
                 stream.ExtractFromString(out year, 4) && year >= 1900 && 
                 stream.ExtractFromString(out month, 2) && month > 0 && month <= 12 && 
                 stream.ExtractFromString(out day, 2) && day > 0 && day <= 31 &&
