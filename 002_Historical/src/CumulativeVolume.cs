@@ -23,7 +23,7 @@ namespace velroria
         internal void Rollover(Message message)
         {
             // handle rollover between trading days
-            int day = ((message.Day != 0) ? (int)message.Day : this._date.Day);
+            int day = ((message.Day != 0) ? message.Day : this._date.Day);
             if (day != this._date.Day)
             {
                 // set last quote to zero to restart values

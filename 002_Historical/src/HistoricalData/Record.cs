@@ -152,7 +152,7 @@ namespace velroria.HistoricalData
 				//else no volume
 				: new object[] { _symbol, _date, _open, _high, _low, _close };
 
-			return (System.Collections.IEnumerator)arr.GetEnumerator();
+			return arr.GetEnumerator();
 		}
 
 		/// <summary>

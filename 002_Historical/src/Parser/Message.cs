@@ -150,7 +150,7 @@ namespace velroria
                         byte    bBasecode = 0;
                         byte    bExchange = 0;
                         if(stream.Extract( out bRecord) && 
-                            stream.ExtractFromString(out strSymbol, 12, 44) &&
+                            stream.ExtractFromString(out strSymbol, 12, (byte)',') &&
                             stream.Extract(out bSubrecord) &&
                             stream.Extract(out bMsgStartDelimiter) && (byte)Delimiters.FixedEnd == bMsgStartDelimiter &&
                             stream.Extract(out bBasecode) &&
@@ -313,7 +313,7 @@ namespace velroria
                 bool bRet = (stream.Extract(out bSubrecord) && (byte)'%' == bSubrecord &&
                              stream.Extract(out bSubrecord) &&
                              (bSubrecord == 'R' || bSubrecord == 'S' || bSubrecord == 'I') &&
-                             stream.ExtractFromString(out strSymbol, 8, 44)
+                             stream.ExtractFromString(out strSymbol, 8, (byte)',')
                             );
                 if(bRet)
                 {
@@ -335,7 +335,7 @@ namespace velroria
                             uiLastTickDelta = 0;
                     bRet = ( 
                             stream.ExtractFromString(out uiLast) &&
-                            stream.ExtractFromString(out strTimestamp, 10, 44) &&
+                            stream.ExtractFromString(out strTimestamp, 10, (byte)',') &&
                             stream.ExtractFromString(out uiOpen) &&
                             stream.ExtractFromString(out uiHigh) &&
                             stream.ExtractFromString(out uiLow) &&

@@ -53,7 +53,7 @@ namespace velroria.Parser
 				retValue = stream.ExtractFromString(out delay, 2);
 				if (retValue)
 				{
-					ushort start = stream.Find(44);
+					ushort start = stream.Find(',');
 					
 					if (start < stream.Size)
 					{

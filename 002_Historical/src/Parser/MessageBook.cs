@@ -18,7 +18,7 @@ namespace velroria.Parser
             bool parsing = stream.Extract(out retValue) && '%' == retValue                  //  parse the message (Leading '%' character
                         && stream.Extract(out retValue) && 'B' == retValue                  //  ..and message subrecord denote a Book message )
                         && ('!' == stream.Buffer[stream.Current] ? stream.Extract(out retValue) : true)     //  Skip over symbol delimter
-                        && stream.ExtractFromString(out symbol, 8, 59)       //  ...parse the message retrieved symbol
+                        && stream.ExtractFromString(out symbol, 8, (byte)';')       //  ...parse the message retrieved symbol
                         && stream.ExtractFromString(out ask) && stream.ExtractFromString(out bid);
             if (parsing)
             {

@@ -33,21 +33,21 @@ namespace velroria.Parser
         {
             _stream = stream;
             bool valid = (stream != null
-                && 37 == stream.Buffer[0] // '%'
-                && 60 == stream.Buffer[1] // '<'
-                && 81 == stream.Buffer[2] // 'Q'
-                && 85 == stream.Buffer[3] // 'U'
-                && 79 == stream.Buffer[4] // 'O'
-                && 84 == stream.Buffer[5] // 'T'
-                && 69 == stream.Buffer[6]); // 'E'
+                && '%' == stream.Buffer[0]
+                && '<' == stream.Buffer[1]
+                && 'Q' == stream.Buffer[2]
+                && 'U' == stream.Buffer[3]
+                && 'O' == stream.Buffer[4]
+                && 'T' == stream.Buffer[5]
+                && 'E' == stream.Buffer[6]);
             if (valid)
             {
-                byte version;
+                byte record;
                 stream.Current = 0;
-                stream.Extract(out version);
+                stream.Extract(out record);
                 try
                 {
-                    string xml = Encoding.ASCII.GetString(stream.Buffer, (int)stream.Current, (int)stream.RemSize);
+                    string xml = Encoding.ASCII.GetString(stream.Buffer, stream.Current, stream.RemSize);
                     XmlDocument document = new XmlDocument();
                     document.LoadXml(xml);
                     XmlElement root = document.DocumentElement;
@@ -82,13 +82,13 @@ namespace velroria.Parser
                     value = root.GetAttribute("bid");
                     _bid = (value.Length > 0) ? Stream.ConvertToFloat(uint.Parse(value), _basecode) : 0;
                     value = root.GetAttribute("bidsize");
-                    _bidSize = (value.Length > 0) ? (uint)uint.Parse(value) : 0;
+                    _bidSize = (value.Length > 0) ? uint.Parse(value) : 0;
 
                     // Get the ask, asksize
                     value = root.GetAttribute("ask");
                     _ask = (value.Length > 0) ? Stream.ConvertToFloat(uint.Parse(value), _basecode) : 0;
                     value = root.GetAttribute("asksize");
-                    _askSize = (value.Length > 0) ? (uint)uint.Parse(value) : 0;
+                    _askSize = (value.Length > 0) ? uint.Parse(value) : 0;
 
                     // Sessions
                     if (root.HasChildNodes)
@@ -127,7 +127,7 @@ namespace velroria.Parser
                 }
                 catch (Exception e)
                 {
-                    if (Connection.TraceErrors) System.Diagnostics.Trace.TraceError("Error parsing XML contents of MessageRefresh: {0}", new object[] { e.Message });
+                    if (Connection.TraceErrors) System.Diagnostics.Trace.TraceError("Error parsing XML contents of MessageRefresh: {0}", e.Message);
                     valid = false;
                 }
             }

@@ -28,7 +28,7 @@ namespace velroria.Parser
 			UInt32 last = 0, date = 0;
 			bool parsing = stream.Extract(out value) && '%' == value
 						&& stream.Extract(out value) && 'C' == value
-						&& stream.ExtractFromString(out symbol, 44, 44)
+						&& stream.ExtractFromString(out symbol, 44, (byte)',')
 						&& stream.ExtractFromString(out last) && stream.ExtractFromString(out _lastSize)
 						&& stream.ExtractFromString(out _lastVolume) && stream.ExtractFromString(out _increment)
 						&& stream.ExtractFromString(out date) && stream.ExtractFromString(out _count);
