@@ -178,7 +178,7 @@ namespace velroria
 							}
 							else
 							{
-								_root = symbol.Substring(0, (int)end);
+								_root = symbol.Substring(0, end);
 							}
 	
 							_year = secondLastChar == 'Y' ? (ushort)0 : contMonth;
@@ -199,7 +199,7 @@ namespace velroria
 									int m = "FGHJKMNQUVXZ".IndexOf(_month) + 1;
 									if(m > 0)
 									{
-										if(m < (int)DateTime.Today.Month)
+										if(m < DateTime.Today.Month)
 										{
 											_year += 10;
 										}
@@ -265,16 +265,16 @@ namespace velroria
 
 								if(end <= 2)
 								{
-									_root = symbol.Substring(0, (int)end);
+									_root = symbol.Substring(0, end);
 								}
 								else
 								{
-									_root = symbol.Substring(0, (int)( char.IsDigit(symbol[end - 2]) ? end -1 : end) );
+									_root = symbol.Substring(0, char.IsDigit(symbol[end - 2]) ? end -1 : end);
 								}
 							}
 							else
 							{
-								_root = symbol.Substring(0, (int)end);
+								_root = symbol.Substring(0, end);
 								_year = (ushort)(DateTime.Now.Year + sec);
 								_month = lastChar;
 							}
