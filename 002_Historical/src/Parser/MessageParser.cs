@@ -268,7 +268,6 @@ namespace velroria.Parser
 					}
 					else
 					{
-						ddf = null;
 						throw new Exception("Deserialization of message type '" + msgType + "' failed.");
 					}
 				}

@@ -419,10 +419,8 @@ namespace velroria.Parser
             return success;
         }
         public bool ExtractFromString(out float value, char basecode) {
-            bool success = true;
-            
-            int tvalue = 0;
-            success = ExtractFromString(out tvalue);
+            int tvalue;
+            bool success = ExtractFromString(out tvalue);
             value = success ? ConvertToFloat(tvalue, basecode) : 0;
             return success;
         }
