@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Net;
+using System.Text;
 using System.Xml;
 using velroria.Historical.Client;
 using Xunit;
@@ -120,6 +122,19 @@ public class HistoricalTests
         request.Symbol = "ESH7";
         request.Password = "wrong";
         Assert.StartsWith("Error: invalid", Assert.Throws<HistoricalServerException>(() => request.GetResponse()).Message);
+
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            foreach (Request failing in new Request[] { new EODRequest(EODData.Daily), new MinuteRequest(), new TickRequest(), new LatestMinutesRequest(), new MinuteDateRangeRequest(), new EventRequest() })
+            {
+                Request(feed, failing).Symbol = "NOPE";
+                Assert.Throws<HistoricalServerException>(() => failing.GetResponse());
+                Assert.Equal("de-DE", CultureInfo.CurrentCulture.Name);
+            }
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -136,6 +151,9 @@ public class HistoricalTests
         var tick = new Record((XmlElement)doc.DocumentElement.ChildNodes[1]);
         Assert.Equal((new DateTime(2026, 12, 10, 9, 30, 6), 231.53f, 200), (tick.Date, tick.Close, tick.Volume));
         Assert.Equal(231.53f, tick.Fields["close"]);
+        doc.LoadXml("<data><minute timestamp=\"2026-12-10 09:30:01\" day=\"10\" session=\"G\" price=\"5812.25\" size=\"3\"/><tick timestamp=\"2026-12-10 09:30:01\" day=\"10\" session=\"G\" price=\"x\" size=\"3\"/></data>");
+        Assert.Throws<Exception>(() => new Tick((XmlElement)doc.DocumentElement.ChildNodes[0]));
+        Assert.Throws<Exception>(() => new Tick((XmlElement)doc.DocumentElement.ChildNodes[1]));
 
         var eod = new EODRecord("IBM,2026-12-01,230.40,232.20,230.00,231.90,3500000,12");
         Assert.Equal(eod.Fields.FieldNames.Select(f => eod.Fields[f]), eod.Fields.Cast<object>());
@@ -251,5 +269,25 @@ public class HistoricalRequestTests
         refused.Server = "127.0.0.1:" + Feed.FreePort();
         refused.BeginResponse();
         Assert.True(Feed.WaitFor(() => refused.Status == RequestStatus.Error));
+
+        var invalid = Request(feed, new TickRequest());
+        invalid.BeginResponse();
+        Assert.Equal((RequestStatus.Error, "A valid symbol is required"), (invalid.Status, invalid.ErrorMessage));
+
+        var cutting = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        cutting.Start();
+        try
+        {
+            var cut = Request(feed, new TickRequest { Symbol = "ESH7" });
+            cut.Server = "127.0.0.1:" + ((IPEndPoint)cutting.LocalEndpoint).Port;
+            cut.BeginResponse();
+            using (var socket = cutting.AcceptSocket())
+            {
+                while (socket.Available == 0 || socket.Receive(new byte[4096]) == 4096) Thread.Sleep(20);
+                socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\n2026-12-10 09:30:01,10,G,5812.25,3\n"));
+            }
+            Assert.True(Feed.WaitFor(() => cut.Status == RequestStatus.Error, 5));
+        }
+        finally { cutting.Stop(); }
     }
 }

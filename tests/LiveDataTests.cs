@@ -54,6 +54,8 @@ public class LiveDataTests
         Assert.Equal(new DateTime(2026, 12, 10, 9, 31, 0), first.Timestamp);
         OHLCQuote last = Connection.GetOHLCQuote("ESH7");
         Assert.Equal((5812.25f, 5812.25f, 6u), (last.Open, last.Close, last.Volume));
+        Connection.ClearCache();
+        Assert.Null(Connection.GetOHLCQuote("ESH7"));
 
         int changes = 0;
         var quotes = new ConcurrentDictionary<string, float>();

@@ -54,7 +54,7 @@ public class ModeTests
     }
 
     [Fact]
-    public void TcpListenerOnABusyPortReportsTheFailure()
+    public void FailedConnectsReportTheFailure()
     {
         using var feed = new Feed();
         var busy = new System.Net.Sockets.TcpListener(IPAddress.Any, 0);
@@ -70,6 +70,18 @@ public class ModeTests
             Assert.True(Feed.WaitFor(() => errors.Contains(Error.ConnectionFailure), 5));
         }
         finally { busy.Stop(); }
+
+        foreach (ConnectionMode mode in new[] { ConnectionMode.HTTPStream, ConnectionMode.HTTPRefresh })
+        {
+            Connection.Close();
+            Connection.Mode = mode;
+            Connection.Port = (ushort)Feed.FreePort();
+            var client = new Client();
+            var errors = new ConcurrentQueue<Error>();
+            client.Error += (s, e) => errors.Enqueue(e.Error);
+            client.Symbols = "ESH7";
+            Assert.True(Feed.WaitFor(() => errors.Contains(Error.ConnectionFailure), 5));
+        }
     }
 
     [Fact]

@@ -384,6 +384,7 @@ namespace velroria
             catch (Exception e)
             {
                 if (Connection.TraceErrors) System.Diagnostics.Trace.TraceError("Error setting client filter to '{0}': {1}", filter.ToString(), e.Message);
+                throw;
             }
         }
         /// <summary>
@@ -412,6 +413,7 @@ namespace velroria
             catch (Exception e)
             {
                 if (Connection.TraceErrors) System.Diagnostics.Trace.TraceError("Error setting client symbol list to '{0}': {1}", symbols, e.Message);
+                throw;
             }
         }
         /// <summary>

@@ -167,6 +167,7 @@ namespace velroria
 			_quotes = new Dictionary<string, Quote>();
 			_bookQuotes = new Dictionary<string, BookQuote>();
 			_cumulativeVolumes = new Dictionary<string, CumulativeVolume>();
+			_ohlcQuotes = new Dictionary<string, OHLCQuote>();
 		}
 		private static DateTime CSTNow()
 		{

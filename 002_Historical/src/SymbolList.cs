@@ -124,7 +124,7 @@ namespace velroria
                     _wildcards = null;
                     changed = true;
                 }
-                _changed = changed;
+                _changed |= changed;
                 if (changed && SymbolsChanged != null)
                 {
                     SymbolsChangedEventArgs e = new SymbolsChangedEventArgs();
@@ -304,6 +304,7 @@ namespace velroria
                             _symbols = null;
                         }
                         _wildcards = Wildcards();
+                        _changed = true;
                         if (SymbolsChanged != null)
                         {
                             SymbolsChanged(this, new SymbolsChangedEventArgs());
@@ -345,6 +346,7 @@ namespace velroria
                                 _symbols = null;
                             }
                             _wildcards = Wildcards();
+                            _changed = true;
                             if (SymbolsChanged != null)
                             {
                                 SymbolsChanged(this, new SymbolsChangedEventArgs());

@@ -111,7 +111,7 @@ namespace velroria
                     _wildcards = null;
                     changed = true;
                 }
-                _changed = changed;
+                _changed |= changed;
                 if (changed == true && SymbolsChanged != null)
                 {
                     SymbolsChangedEventArgs e = new SymbolsChangedEventArgs();
@@ -277,6 +277,7 @@ namespace velroria
                         if (_symbols.Count == 0)
                             _symbols = null;
                         _wildcards = Wildcards();
+                        _changed = true;
                         if (SymbolsChanged != null)
                             SymbolsChanged(this, new SymbolsChangedEventArgs());
                     }
@@ -319,6 +320,7 @@ namespace velroria
                             if (_symbols.Count == 0)
                                 _symbols = null;
                             _wildcards = Wildcards();
+                            _changed = true;
                             if (SymbolsChanged != null)
                                 SymbolsChanged(this, new SymbolsChangedEventArgs());
                         }
@@ -380,8 +382,9 @@ namespace velroria
                         }
                     }
                 }
-                if (discardChanges == false) _changes = changes;
-                _changed = changes.Length > 0;
+                if (discardChanges == false) _changes += (_changes.Length > 0 && changes.Length > 0 ? "," : "") + changes;
+                else _changes = "";
+                _changed = _changed || changes.Length > 0;
 
                 // Replace our current symbollist with the new one
                 _symbols = newListEx._symbols;

@@ -379,6 +379,11 @@ namespace velroria.Net
 				}
 
 				SetStatus(Status.Error);
+
+				if(tc != null)
+				{
+					tc.Close();
+				}
   
 				if(trying)
 				{ 
@@ -614,6 +619,11 @@ namespace velroria.Net
 				{
 					// w32 forcible disconnection
 					SetStatus(Status.Disconnected);
+
+					if(_client != null)
+					{
+						_client.Close();
+					}
 				}
 
 				if(trying)

@@ -384,7 +384,8 @@ namespace velroria.Net
                         {
                             // We found a packet with a CLIENTTS message in it.
                             // 9 more bytes define the full packet, so add them
-                            // on board if this is not the last packet in the stream.
+                            // on board if this is not the last packet in the stream;
+                            // otherwise keep the partial packet until the rest arrives.
                             if (packetLength + 2 < _fullStream.RemSize)
                             {
                                 packetLength += 2;
@@ -392,7 +393,7 @@ namespace velroria.Net
                             }
                             else
                             {
-                                packetLength = 0;
+                                break;
                             }
                         }
 

@@ -232,6 +232,8 @@ namespace velroria.Net
             {
                 if (velroria.Connection.TraceErrors)
                     System.Diagnostics.Trace.TraceError("Error getting response from web query to server {0}: {1}", _server, e.Message);
+                if (!((HttpState)ar.AsyncState).Cancel)
+                    SetStatus(Status.Error);
             }
         }
 
@@ -265,6 +267,8 @@ namespace velroria.Net
                             }
                             else
                             {
+                                state.Response.Close();
+
                                 // start next query after timer
                                 if (_timer != null)
                                     _timer.Start();

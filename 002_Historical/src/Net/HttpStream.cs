@@ -181,6 +181,7 @@ namespace velroria.Net
 			catch (Exception ex)
 			{
                 if (Connection.TraceErrors) Trace.TraceError("Error getting response from web query to server {0}: {1}", _server, ex.Message);
+                if (!((HttpState) ar.AsyncState).Cancel) SetStatus(Status.Error);
 			}
 		}
 

@@ -139,6 +139,8 @@ namespace velroria.Net
 
 				// allow thread to exit
 				Thread.Sleep( 10 );
+				if ( _packetThread != null && _packetThread != Thread.CurrentThread )
+					_packetThread.Join();
 
 				// indicate disconnected state
 				SetStatus( Status.Disconnected );

@@ -156,6 +156,7 @@ namespace velroria.Net
 				_username = Connection.Username;
 				_password = Connection.Password;
 
+				System.Net.Sockets.UdpClient client = null;
 				try
 				{
 					SetStatus(Status.Connecting);
@@ -163,7 +164,7 @@ namespace velroria.Net
 					if (Connection.TraceInfo)
 						Trace.TraceInformation("UDP client connecting to server '{0}' on port {1}...", _server, _port);
 
-					System.Net.Sockets.UdpClient client = new System.Net.Sockets.UdpClient();
+					client = new System.Net.Sockets.UdpClient();
 					client.Connect(_server, _port);
 
 					SetStatus(Status.Connected);
@@ -181,6 +182,8 @@ namespace velroria.Net
 				}
 				catch (Exception e)
 				{
+					if (null != client)
+						client.Close();
 					_client = null;
 					//set status back to disconnected instead of error
 					SetStatus(Status.Disconnected);
@@ -220,6 +223,8 @@ namespace velroria.Net
 					}
 					catch (Exception e)
 					{
+						_client.Close();
+						_client = null;
 						SetStatus(Status.Error);
 
 						if (Connection.TraceErrors)

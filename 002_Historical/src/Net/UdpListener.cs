@@ -90,13 +90,21 @@ namespace velroria.Net
             //  for receipt of packets before they cannot be placed in this buffer
             _socket.ReceiveBufferSize = _socketReceiveBufferSize;
             _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-            _socket.Bind(_local);
-
-            if (_multicast != IPAddress.None)
+            try
             {
-                _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(_multicast, _local.Address));
-                //  Always set this to zero... this prevents traffic being echoed by the network
-                _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
+                _socket.Bind(_local);
+
+                if (_multicast != IPAddress.None)
+                {
+                    _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(_multicast, _local.Address));
+                    //  Always set this to zero... this prevents traffic being echoed by the network
+                    _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
+                }
+            }
+            catch
+            {
+                _socket.Close();
+                throw;
             }
             SetStatus(Status.Connecting);
 
@@ -151,6 +159,7 @@ namespace velroria.Net
 
             //  make sure servicing thread had a chance to read the event and exit
             Thread.Sleep(10);
+            if (_packetThread != null && _packetThread != Thread.CurrentThread) _packetThread.Join();
 
             SetStatus(Status.Disconnected);
             _socket = null;

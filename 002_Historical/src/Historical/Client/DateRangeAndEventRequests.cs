@@ -218,27 +218,32 @@ namespace velroria.Historical.Client
                 }
 
                 // get response based on type
-                switch (_downloadFormat)
-                {
-                    case DownloadFormat.Csv:
-                        records = GetCsvResponse(parameters);
-                        break;
-                    case DownloadFormat.Xml:
-                        records = GetXmlResponse(parameters);
-                        break;
-                    default:
-                        records = null;
-                        break;
-                }
-
-                // restore culture
                 try
                 {
-                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                    switch (_downloadFormat)
+                    {
+                        case DownloadFormat.Csv:
+                            records = GetCsvResponse(parameters);
+                            break;
+                        case DownloadFormat.Xml:
+                            records = GetXmlResponse(parameters);
+                            break;
+                        default:
+                            records = null;
+                            break;
+                    }
                 }
-                catch (Exception e)
+                finally
                 {
-                    throw new Exception("Error restoring culture info to '" + culture.Name + "' in current thread", e);
+                    // restore culture
+                    try
+                    {
+                        System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Exception("Error restoring culture info to '" + culture.Name + "' in current thread", e);
+                    }
                 }
             }
             catch (HistoricalServerException)
@@ -508,27 +513,32 @@ namespace velroria.Historical.Client
                 }
 
                 // get response based on type
-                switch (_downloadFormat)
-                {
-                    case DownloadFormat.Csv:
-                        records = GetCsvResponse(parameters);
-                        break;
-                    case DownloadFormat.Xml:
-                        records = GetXmlResponse(parameters);
-                        break;
-                    default:
-                        records = null;
-                        break;
-                }
-
-                // restore culture
                 try
                 {
-                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                    switch (_downloadFormat)
+                    {
+                        case DownloadFormat.Csv:
+                            records = GetCsvResponse(parameters);
+                            break;
+                        case DownloadFormat.Xml:
+                            records = GetXmlResponse(parameters);
+                            break;
+                        default:
+                            records = null;
+                            break;
+                    }
                 }
-                catch (Exception e)
+                finally
                 {
-                    throw new Exception("Error restoring culture info to '" + culture.Name + "' in current thread", e);
+                    // restore culture
+                    try
+                    {
+                        System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Exception("Error restoring culture info to '" + culture.Name + "' in current thread", e);
+                    }
                 }
             }
             catch (HistoricalServerException)
@@ -869,27 +879,32 @@ namespace velroria.Historical.Client
                 }
 
                 // get response based on type
-                switch (_downloadFormat)
-                {
-                    case DownloadFormat.Csv:
-                        records = GetCsvResponse(parameters);
-                        break;
-                    case DownloadFormat.Xml:
-                        records = GetXmlResponse(parameters);
-                        break;
-                    default:
-                        records = null;
-                        break;
-                }
-
-                // restore culture
                 try
                 {
-                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                    switch (_downloadFormat)
+                    {
+                        case DownloadFormat.Csv:
+                            records = GetCsvResponse(parameters);
+                            break;
+                        case DownloadFormat.Xml:
+                            records = GetXmlResponse(parameters);
+                            break;
+                        default:
+                            records = null;
+                            break;
+                    }
                 }
-                catch (Exception e)
+                finally
                 {
-                    throw new Exception("Error restoring culture info to '" + culture.Name + "' in current thread", e);
+                    // restore culture
+                    try
+                    {
+                        System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Exception("Error restoring culture info to '" + culture.Name + "' in current thread", e);
+                    }
                 }
             }
             catch (HistoricalServerException)

@@ -978,6 +978,10 @@ namespace velroria.Historical.Client
 			{
 				if ( Connection.TraceErrors )
 					Trace.TraceError( "Error getting response from web query to server: {0}", ex.Message );
+
+				( ( HttpState )ar.AsyncState ).Response.Close( );
+				SetErrorStatus( ex.Message );
+				_cancelEvent.Set( );
 			}
 		}
 
@@ -1498,17 +1502,23 @@ namespace velroria.Historical.Client
 
 			HttpWebResponse queryResponse =	( HttpWebResponse )queryRequest.GetResponse( );
 			Stream streamResponse = queryResponse.GetResponseStream( );
+			string text;
 
-			if ( queryResponse.ContentEncoding.ToLower( ).Contains( "gzip" ) )
-				streamResponse = new GZipStream( streamResponse, CompressionMode.Decompress );
-			else if ( queryResponse.ContentEncoding.ToLower( ).Contains( "deflate" ) )
-				streamResponse = new DeflateStream( streamResponse, CompressionMode.Decompress );
+			try
+			{
+				if ( queryResponse.ContentEncoding.ToLower( ).Contains( "gzip" ) )
+					streamResponse = new GZipStream( streamResponse, CompressionMode.Decompress );
+				else if ( queryResponse.ContentEncoding.ToLower( ).Contains( "deflate" ) )
+					streamResponse = new DeflateStream( streamResponse, CompressionMode.Decompress );
 
-			StreamReader streamRead = new StreamReader( streamResponse, Encoding.Default );
-			string text = streamRead.ReadToEnd( );
-
-			queryResponse.Close( );
-			streamResponse.Close( );
+				StreamReader streamRead = new StreamReader( streamResponse, Encoding.Default );
+				text = streamRead.ReadToEnd( );
+			}
+			finally
+			{
+				queryResponse.Close( );
+				streamResponse.Close( );
+			}
 
 			return ( text );
 		}
@@ -1550,7 +1560,7 @@ namespace velroria.Historical.Client
 					if ( Connection.TraceErrors )
 						Trace.TraceError( "Error executing asynchronous request: {0}", ex.Message );
 
-					SetStatus( RequestStatus.Error );
+					SetErrorStatus( ex.Message );
 				}
 			}
 		}		

@@ -139,25 +139,30 @@ namespace velroria.Historical.Client
                     throw new Exception("Error setting culture info to 'en-US' in current thread", ex);
                 }
 
-                switch (this._downloadFormat)
-                {
-                    case DownloadFormat.Csv:
-                        rList = GetCsvResponse(url);
-                        break;
-
-                    default:
-                        rList = null;
-                        break;
-                }
-
-                // Restore original culture
                 try
                 {
-                    System.Threading.Thread.CurrentThread.CurrentCulture = ci;
+                    switch (this._downloadFormat)
+                    {
+                        case DownloadFormat.Csv:
+                            rList = GetCsvResponse(url);
+                            break;
+
+                        default:
+                            rList = null;
+                            break;
+                    }
                 }
-                catch (Exception ex)
+                finally
                 {
-                    throw new Exception("Error restoring culture info to '" + ci.Name + "' in current thread", ex);
+                    // Restore original culture
+                    try
+                    {
+                        System.Threading.Thread.CurrentThread.CurrentCulture = ci;
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new Exception("Error restoring culture info to '" + ci.Name + "' in current thread", ex);
+                    }
                 }
             }
             catch (HistoricalServerException hse)
@@ -478,22 +483,27 @@ namespace velroria.Historical.Client
                 // Force en-US culture (formatting/decimal place)
                 SetThreadCultureInfo("en-US", true);
 
-                switch (this._downloadFormat)
+                try
                 {
-                    case DownloadFormat.Csv:
-                        rList = GetCsvResponse(url);
-                        break;
+                    switch (this._downloadFormat)
+                    {
+                        case DownloadFormat.Csv:
+                            rList = GetCsvResponse(url);
+                            break;
 
-                    case DownloadFormat.Xml:
-                        rList = GetXmlResponse(url);
-                        break;
+                        case DownloadFormat.Xml:
+                            rList = GetXmlResponse(url);
+                            break;
 
-                    default:
-                        rList = null;
-                        break;
+                        default:
+                            rList = null;
+                            break;
+                    }
                 }
-
-                RestoreThreadCultureInfo();
+                finally
+                {
+                    RestoreThreadCultureInfo();
+                }
             }
             catch (HistoricalServerException hse)
             {
@@ -990,29 +1000,34 @@ namespace velroria.Historical.Client
                     throw new Exception("Error setting culture info to 'en-US' in current thread", ex);
                 }
 
-                switch (this._downloadFormat)
-                {
-                    case DownloadFormat.Csv:
-                        rList = GetCsvResponse(url);
-                        break;
-
-                    case DownloadFormat.Xml:
-                        rList = GetXmlResponse(url);
-                        break;
-
-                    default:
-                        rList = null;
-                        break;
-                }
-
-                // Restore original culture
                 try
                 {
-                    System.Threading.Thread.CurrentThread.CurrentCulture = ci;
+                    switch (this._downloadFormat)
+                    {
+                        case DownloadFormat.Csv:
+                            rList = GetCsvResponse(url);
+                            break;
+
+                        case DownloadFormat.Xml:
+                            rList = GetXmlResponse(url);
+                            break;
+
+                        default:
+                            rList = null;
+                            break;
+                    }
                 }
-                catch (Exception ex)
+                finally
                 {
-                    throw new Exception("Error restoring culture info to '" + ci.Name + "' in current thread", ex);
+                    // Restore original culture
+                    try
+                    {
+                        System.Threading.Thread.CurrentThread.CurrentCulture = ci;
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new Exception("Error restoring culture info to '" + ci.Name + "' in current thread", ex);
+                    }
                 }
             }
             catch (HistoricalServerException hse)

@@ -193,12 +193,12 @@ namespace velroria.Historical.Client
 		}
 		protected internal virtual void Initialize(System.Xml.XmlElement xmlRecord,Tick record)
 		{
-			if (xmlRecord.Name.ToLower()!="tick") return;
+			if (xmlRecord.Name.ToLower()!="tick") throw new Exception("invalid xml element");
 			record.Timestamp=DateTime.Parse(xmlRecord.GetAttribute("timestamp"),CultureInfo.InvariantCulture);
-			byte.TryParse(xmlRecord.GetAttribute("day"),out record._day);
-			char.TryParse(xmlRecord.GetAttribute("session"),out record._session);
-			float.TryParse(xmlRecord.GetAttribute("price"),NumberStyles.Float,CultureInfo.InvariantCulture,out record._price);
-			int.TryParse(xmlRecord.GetAttribute("size"),out record._size);
+			record._day=byte.Parse(xmlRecord.GetAttribute("day"));
+			record._session=char.Parse(xmlRecord.GetAttribute("session"));
+			record._price=float.Parse(xmlRecord.GetAttribute("price"),NumberStyles.Float,CultureInfo.InvariantCulture);
+			record._size=int.Parse(xmlRecord.GetAttribute("size"));
 		}
 		protected internal virtual void Parse(byte[] buf,int index,Tick record)
 		{
