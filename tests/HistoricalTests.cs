@@ -224,6 +224,7 @@ public class HistoricalRequestTests
 
         velroria.Connection.Username = "other";
         velroria.Connection.Username = "user";
+        Assert.Equal(0, velroria.Connection.Properties["UserMaxSymbols"]);
         Assert.StartsWith("http://history.example/historical/queryminutes.ashx?", request.QueryString);
         Assert.Equal(new[] { 5864.25f, 5865f }, request.GetResponse().Cast<Minute>().Select(m => m.Close));
     }
@@ -276,17 +277,25 @@ public class HistoricalRequestTests
 
         var cutting = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         cutting.Start();
+        void Answer(int length, string body)
+        {
+            using var socket = cutting.AcceptSocket();
+            while (socket.Available == 0 || socket.Receive(new byte[4096]) == 4096) Thread.Sleep(20);
+            socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + length + "\r\n\r\n" + body));
+        }
         try
         {
             var cut = Request(feed, new TickRequest { Symbol = "ESH7" });
             cut.Server = "127.0.0.1:" + ((IPEndPoint)cutting.LocalEndpoint).Port;
             cut.BeginResponse();
-            using (var socket = cutting.AcceptSocket())
-            {
-                while (socket.Available == 0 || socket.Receive(new byte[4096]) == 4096) Thread.Sleep(20);
-                socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\n2026-12-10 09:30:01,10,G,5812.25,3\n"));
-            }
+            Answer(1000, "2026-12-10 09:30:01,10,G,5812.25,3\n");
             Assert.True(Feed.WaitFor(() => cut.Status == RequestStatus.Error, 5));
+
+            var brief = Request(feed, new MinuteDateRangeRequest { Symbol = "ESH7" });
+            brief.Server = cut.Server;
+            Task answered = Task.Run(() => Answer(6, "Error\n"));
+            Assert.Throws<HistoricalServerException>(() => brief.GetResponse());
+            answered.Wait();
         }
         finally { cutting.Stop(); }
     }

@@ -21,6 +21,7 @@ public class ParserTests
         Assert.Equal((11, 'G', 5800f, 5840f, 5790f, 5832.25f, 2u, 1200u), (refresh.Day, refresh.Session, refresh.Sessions["combined"].Open, refresh.Sessions["combined"].High,
             refresh.Sessions["combined"].Low, refresh.Sessions["combined"].Last, refresh.Sessions["combined"].TradeSize, refresh.Sessions["combined"].Volume));
         Assert.Equal((10, 5795f, 900u, 50u), (refresh.Sessions["previous"].Day, refresh.Sessions["previous"].Last, refresh.Sessions["previous"].Volume, refresh.Sessions["previous"].OpenInterest));
+        Assert.Equal('\0', Assert.IsType<MessageRefresh2>(Parse("%<QUOTE symbol=\"ESH7\" mode=\"R\" basecode=\"A\" exchange=\" \"></QUOTE>")).Exchange);
 
         var trade = Assert.IsType<Message27>(Parse("\x01" + "2ESH7,7\x02" + "AM10583250,3,9G\x03"));
         Assert.Equal(("ESH7", 5832.5f, 3u, 9, 'G', 'M'), (trade.Symbol, trade.Trade, trade.TradeSize, trade.Day, trade.Session, trade.Exchange));
@@ -48,6 +49,10 @@ public class ParserTests
         Assert.True(Digits("420000").ExtractFromString(out uint ui) && ui == 420000);
         Stream signed = Digits("-42");
         Assert.True(signed.ExtractFromString(out int i) && i == -42 && signed.RemSize == 0);
+        Assert.False(Digits("65536").ExtractFromString(out b));
+        Assert.False(Digits("4294967296").ExtractFromString(out u));
+        Assert.False(Digits("4294967296").ExtractFromString(out ui));
+        Assert.False(Digits("4294967296").ExtractFromString(out i));
 
         var symbol = new Symbol("IBM");
         symbol.Name = "";

@@ -1165,9 +1165,12 @@ namespace velroria
             // We need this array to avoid an InvalidOperationException in the following foreach loop.
             List<IFeedClient> tmpClientList = new List<IFeedClient>();
 
-            foreach (IFeedClient client in _clients)
+            lock (_clients)
             {
-                tmpClientList.Add(client);
+                foreach (IFeedClient client in _clients)
+                {
+                    tmpClientList.Add(client);
+                }
             }
 
             foreach (IFeedClient client in tmpClientList)
@@ -1714,10 +1717,14 @@ namespace velroria
             _userCredentials = "";
             _userService = "";
             _userExchanges = "";
+            _userMaxSymbols = 0;
             _userPrimaryStreamServer = "";
             _userSecondaryStreamServer = "";
+            _userRecoveryStreamServer = "";
             _userPrimaryHistoricalServer = "";
             _userSecondaryHistoricalServer = "";
+            _userLegacyPrimaryHistoricalServer = "";
+            _userLegacySecondaryHistoricalServer = "";
         }
 
         static public void RefreshUserInfo()

@@ -250,7 +250,7 @@ namespace velroria
 		/// <returns>Exchange code, or '\0' when the name is empty</returns>
 		public static char ExchangeToDDFCode(string exchange)
 		{
-			if (string.IsNullOrEmpty(exchange))
+			if (string.IsNullOrWhiteSpace(exchange))
 			{
 				return '\0';
 			}

@@ -257,6 +257,7 @@ namespace velroria.Parser
                     {
                         value16 *= 10;
                         value16 += (ushort)((char)c - '0');
+                        if (value16 > byte.MaxValue) success = false; // overflow
                     }
                     else
                     {
@@ -303,6 +304,7 @@ namespace velroria.Parser
                     {
                         value32 *= 10;
                         value32 += (ushort)((char)c - '0');
+                        if (value32 > ushort.MaxValue) success = false; // overflow
                     }
                     else
                     {
@@ -338,7 +340,7 @@ namespace velroria.Parser
             if (digits <= 9 && _current + digits <= Size)
             {
                 success = true;
-                byte c; ushort i; uint value32 = 0;
+                byte c; ushort i; ulong value32 = 0;
                 i = 0;
                 for (; success == true && (i < digits || digits == 0); i++)
                 {
@@ -349,6 +351,7 @@ namespace velroria.Parser
                         {
                             value32 *= 10;
                             value32 += (ushort)((char)c - '0');
+                            if (value32 > uint.MaxValue) success = false; // overflow
                         }
                         else
                         {
@@ -361,7 +364,7 @@ namespace velroria.Parser
                 }
                 if (success == true)
                 {
-                    value = value32;
+                    value = (uint)value32;
                     Current = (ushort)(_current + (digits > 0 ? digits : i + 1));
                 }
             }
@@ -386,7 +389,7 @@ namespace velroria.Parser
             if (digits <= 9 && _current + digits <= Size)
             {
                 success = true;
-                byte c; ushort i; uint value32 = 0;
+                byte c; ushort i; ulong value32 = 0;
                 i = 0;
                 bool isSigned = false;
                 for (; success == true && (i < digits || digits == 0); i++)
@@ -398,6 +401,7 @@ namespace velroria.Parser
                         {
                             value32 *= 10;
                             value32 += (ushort)((char)c - '0');
+                            if (value32 > int.MaxValue) success = false; // overflow
                         }
                         else if (i == 0 && '-' == (char)c)
                             isSigned = true;

@@ -59,7 +59,7 @@ namespace velroria.Historical.Client
                     if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                     {
                         // see if the first line contains an error
-                        if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                        if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                         {
                             if (Connection.TraceErrors)
                                 System.Diagnostics.Trace.TraceError("Error returned by server: {0}", line);
@@ -278,7 +278,7 @@ namespace velroria.Historical.Client
                         if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                         {
                             // see if the first line contains an error
-                            if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                            if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                             {
                                 if (Connection.TraceErrors)
                                     System.Diagnostics.Trace.TraceError("Error returned by server: {0}", line);
@@ -365,7 +365,7 @@ namespace velroria.Historical.Client
                     if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                     {
                         // see if the first line contains an error
-                        if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                        if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                         {
                             if (Connection.TraceErrors)
                                 System.Diagnostics.Trace.TraceError("Error returned by server: {0}", line);
@@ -573,7 +573,7 @@ namespace velroria.Historical.Client
                         if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                         {
                             // see if the first line contains an error
-                            if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                            if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                             {
                                 if (Connection.TraceErrors)
                                     System.Diagnostics.Trace.TraceError("Error returned by server: {0}", line);
@@ -724,7 +724,7 @@ namespace velroria.Historical.Client
                     if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                     {
                         // see if the first line contains an error
-                        if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                        if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                         {
                             if (Connection.TraceErrors)
                                 System.Diagnostics.Trace.TraceError("Error returned by server: {0}", line);
@@ -939,7 +939,7 @@ namespace velroria.Historical.Client
                         if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                         {
                             // see if the first line contains an error
-                            if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                            if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                             {
                                 if (Connection.TraceErrors)
                                     System.Diagnostics.Trace.TraceError("Error returned by server: {0}", line);

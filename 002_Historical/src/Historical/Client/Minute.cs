@@ -470,7 +470,7 @@ namespace velroria.Historical.Client
 		{
 			s=s.Trim();
 			string[] items=s.Split(new char[] {','});
-			if (items.Length<6) throw new Exception("invalid comma separated string");
+			if (items.Length<7) throw new Exception("invalid comma separated string");
 			record._symbol=items[0];
 			record._timestamp=DateTime.Parse(items[1],CultureInfo.InvariantCulture);
 			record._day=Byte.Parse(items[2]);

@@ -42,7 +42,7 @@ namespace velroria.Historical.Client
                 {
                     if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                     {
-                        if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                        if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                         {
                             if (Connection.TraceErrors)
                                 System.Diagnostics.Trace.TraceError(
@@ -189,7 +189,7 @@ namespace velroria.Historical.Client
                     {
                         if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                         {
-                            if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                            if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                             {
                                 if (Connection.TraceErrors)
                                     System.Diagnostics.Trace.TraceError(
@@ -300,7 +300,7 @@ namespace velroria.Historical.Client
                 {
                     if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                     {
-                        if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                        if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                         {
                             if (Connection.TraceErrors)
                                 System.Diagnostics.Trace.TraceError(
@@ -530,7 +530,7 @@ namespace velroria.Historical.Client
                     {
                         if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                         {
-                            if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                            if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                             {
                                 if (Connection.TraceErrors)
                                     System.Diagnostics.Trace.TraceError(
@@ -626,7 +626,7 @@ namespace velroria.Historical.Client
                 {
                     if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                     {
-                        if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                        if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                         {
                             if (Connection.TraceErrors)
                                 System.Diagnostics.Trace.TraceError(
@@ -761,7 +761,7 @@ namespace velroria.Historical.Client
                     {
                         if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                         {
-                            if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                            if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                             {
                                 if (Connection.TraceErrors)
                                     System.Diagnostics.Trace.TraceError(
@@ -843,7 +843,7 @@ namespace velroria.Historical.Client
                 {
                     if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                     {
-                        if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                        if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                         {
                             if (Connection.TraceErrors)
                                 System.Diagnostics.Trace.TraceError(
@@ -1055,7 +1055,7 @@ namespace velroria.Historical.Client
                     {
                         if (!string.IsNullOrEmpty(line) && line.Trim().Length > 0)
                         {
-                            if (first && line.Substring(0, 10).ToLower().Contains("error"))
+                            if (first && line.Substring(0, Math.Min(10, line.Length)).ToLower().Contains("error"))
                             {
                                 if (Connection.TraceErrors)
                                     System.Diagnostics.Trace.TraceError(
