@@ -72,6 +72,19 @@ public class RtdTests
         Connect(server, 0, "[RtdServerCmd]", "cmd=stop", out _);
         Thread.Sleep(1500);
         Assert.Equal(seen, host.Statuses.Count);
+        server.RegisterClient(host);
         server.ServerTerminate();
+
+        var next = new RTDServer();
+        var nextHost = new Host();
+        next.ServerStart(nextHost);
+        next.Port = feed.Port;
+        next.RegisterClient(nextHost);
+        Connect(next, 0, "[RtdServerCmd]", "cmd=start;username=user;password=pass;server=127.0.0.1;mode=TCPClient", out _);
+        Connect(next, 2, "ESH7", "Last", out _);
+        Assert.True(Feed.WaitFor(() => nextHost.Statuses.Contains("Connected")));
+        Assert.Equal(seen, host.Statuses.Count);
+        Connect(next, 0, "[RtdServerCmd]", "cmd=stop", out _);
+        next.ServerTerminate();
     }
 }

@@ -146,6 +146,7 @@ namespace BrisaNix.RTD
         {
             _timer.Dispose();
             _quotes.Clear();
+            Connection.StatusChange -= new Connection.StatusChangeEventHandler(this.Connection_StatusChange);
         }
 
         /// <summary>
@@ -156,7 +157,12 @@ namespace BrisaNix.RTD
         protected void OnStatusChange(Status previousStatus, Status newStatus)
         {
             // Notify registered RTD clients of status change
-            foreach (KeyValuePair<int, IBrisaNixRtdServerEvents> clientPair in _eventClients)
+            List<KeyValuePair<int, IBrisaNixRtdServerEvents>> eventClients;
+            lock (_eventClients)
+            {
+                eventClients = new List<KeyValuePair<int, IBrisaNixRtdServerEvents>>(_eventClients);
+            }
+            foreach (KeyValuePair<int, IBrisaNixRtdServerEvents> clientPair in eventClients)
             {
                 try
                 {
@@ -319,19 +325,22 @@ namespace BrisaNix.RTD
         /// <returns>Client id</returns>
         public int RegisterClient(IBrisaNixRtdServerEvents events)
         {
-            int clientId = ++_lastClientId;
-
-            // Register client events
-            if (_eventClients.ContainsKey(clientId))
+            lock (_eventClients)
             {
-                _eventClients[clientId] = events;
-            }
-            else
-            {
-                _eventClients.Add(clientId, events);
-            }
+                int clientId = ++_lastClientId;
 
-            return clientId;
+                // Register client events
+                if (_eventClients.ContainsKey(clientId))
+                {
+                    _eventClients[clientId] = events;
+                }
+                else
+                {
+                    _eventClients.Add(clientId, events);
+                }
+
+                return clientId;
+            }
         }
 
         /// <summary>
@@ -341,9 +350,12 @@ namespace BrisaNix.RTD
         public void UnregisterClient(int clientId)
         {
             // Unregister client events
-            if (_eventClients.ContainsKey(clientId))
+            lock (_eventClients)
             {
-                _eventClients.Remove(clientId);
+                if (_eventClients.ContainsKey(clientId))
+                {
+                    _eventClients.Remove(clientId);
+                }
             }
         }
 
