@@ -589,6 +589,11 @@ namespace velroria.Net
 							{
 								Trace.TraceInformation("TCP Client: remote host disconnected. Retrying...");
 							}
+
+							if(_client != null)
+							{
+								_client.Close();
+							}
 						
 							SetStatus(Status.Disconnected);
 							SetStatus(Status.Retrying);
