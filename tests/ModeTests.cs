@@ -53,15 +53,20 @@ public class ModeTests
         AssertFinalQuotes(client);
     }
 
-    [Fact]
-    public void FailedConnectsReportTheFailure()
+    [Theory]
+    [InlineData(ConnectionMode.TCPListener)]
+    [InlineData(ConnectionMode.HTTPStream)]
+    [InlineData(ConnectionMode.HTTPRefresh)]
+    public void FailedConnectsReportTheFailure(ConnectionMode mode)
     {
         using var feed = new Feed();
+        // the listener finds its port taken; an HTTP mode finds no server on it
         var busy = new System.Net.Sockets.TcpListener(IPAddress.Any, 0);
         busy.Start();
+        if (mode != ConnectionMode.TCPListener) busy.Stop();
         try
         {
-            Connection.Mode = ConnectionMode.TCPListener;
+            Connection.Mode = mode;
             Connection.Port = (ushort)((IPEndPoint)busy.LocalEndpoint).Port;
             var client = new Client();
             var errors = new ConcurrentQueue<Error>();
@@ -70,18 +75,6 @@ public class ModeTests
             Assert.True(Feed.WaitFor(() => errors.Contains(Error.ConnectionFailure), 5));
         }
         finally { busy.Stop(); }
-
-        foreach (ConnectionMode mode in new[] { ConnectionMode.HTTPStream, ConnectionMode.HTTPRefresh })
-        {
-            Connection.Close();
-            Connection.Mode = mode;
-            Connection.Port = (ushort)Feed.FreePort();
-            var client = new Client();
-            var errors = new ConcurrentQueue<Error>();
-            client.Error += (s, e) => errors.Enqueue(e.Error);
-            client.Symbols = "ESH7";
-            Assert.True(Feed.WaitFor(() => errors.Contains(Error.ConnectionFailure), 5));
-        }
     }
 
     [Fact]
